@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Threading;
+using TransStructures;
 
 namespace TransEMV
 {
@@ -74,7 +75,7 @@ namespace TransEMV
             }
         }
 
-        public void DisplayMsg(string s, int LineNum, bool bClear = true)
+        public void DisplayMsg(string s, FontStyle LineNum, bool bClear = true)
         {
             try
             {
@@ -88,7 +89,7 @@ namespace TransEMV
                     Thread.Sleep(10);
 
                 if (m_transEMVForm != null)
-                    m_transEMVForm.SetDisplayProccessMsg(s, LineNum, bClear);
+                    m_transEMVForm.SetDisplayProccessMsg(s, (int)LineNum, bClear);
             }
             catch
             { }

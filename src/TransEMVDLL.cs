@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using TransStructures;
-using Utils_CS_prj;
 
 namespace TransEMV
 {

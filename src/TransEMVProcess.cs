@@ -65,7 +65,8 @@ namespace TransEMV
 
         public TransEMVProcess()
         {
-            m_DisplayForm = new DisplayProc(ProcState.None);
+            m_DisplayForm = new DisplayProc((int)ProcState.None);
+            Cnf = new ConfigApp();
             m_tranPtr = new TranPTR(Cnf.WorkingDirectory);
         }
         public TransEMVProcess(DisplayProc displayForm, TranPTR tranPtr, string WD, string DD, LogInfo logInfo, ConfigApp cnf)
@@ -2513,7 +2514,7 @@ namespace TransEMV
                 }
                 tran.folderName = CurWorkDirectory;
                 
-                if (System.IO.File.Exists(tran.folderName+tran.fileName))
+                if (terminalData.Jenr.Retailer != 0 && System.IO.File.Exists(tran.folderName+tran.fileName))
                 {
                     Utils.Utils.FileWriteToLog(m_LogInfo, "'" + tran.folderName + tran.fileName + "' file exists and retailer number changed , check retailer", false);
                     EditResumeFailed("נמצא קובץ תנועות, כאשר מספר מסוף שונה");

@@ -1,0 +1,22 @@
+#!/usr/bin/env bash
+# Builds the library, the host's stand-in (stubs/HostStub) and the tests, then runs the tests under Mono
+# (under Xvfb when no display is set, since some tests open the library's windows).
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build tests/TransEMV.Tests/TransEMV.Tests.csproj -nologo -v q -clp:NoSummary
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+export MONO_IOMAP=all
+run=(mono "$runner" tests/TransEMV.Tests/bin/Debug/net48/TransEMV.Tests.dll -noshadow "$@")
+[ -n "${DISPLAY:-}" ] || run=(xvfb-run -a -s "-screen 0 1024x768x24" "${run[@]}")
+set +e
+"${run[@]}" | tee /tmp/transemv-tests.log
+rc=${PIPESTATUS[0]}
+set -e
+# The closing line in the plain form: N passed, N failed.
+summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' /tmp/transemv-tests.log | tail -1)
+if [ -n "$summary" ]; then
+  read -r total errors failed skipped < <(echo "$summary" | grep -oE '[0-9]+' | tr '\n' ' ')
+  echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
+fi
+exit "$rc"
