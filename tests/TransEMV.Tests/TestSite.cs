@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Xml.Serialization;
+using HostStub;
+using Model;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TransEMV.Tests
+{
+    /// <summary>
+    /// A temporary folder holding the host's stand-in (serving its data folder on 127.0.0.1) and the
+    /// working directory of a terminal whose START points at it.
+    /// </summary>
+    public sealed class TestSite : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "transemv-" + Guid.NewGuid().ToString("N")) + "/";
+        public readonly HostServer Host;
+        public string HostData { get { return Root + "host/"; } }
+        public string Wd { get { return Root + "wd/"; } }
+
+        public TestSite(long retailer = 1234567001, Action<StartInfo> set = null)
+        {
+            Directory.CreateDirectory(HostData);
+            Host = new HostServer(0, HostData);
+            Host.Start();
+            Terminal(Wd, retailer, set);
+        }
+
+        /// <summary>Writes START.txt of a terminal in wd.</summary>
+        public StartInfo Terminal(string wd, long retailer, Action<StartInfo> set = null)
+        {
+            Directory.CreateDirectory(wd);
+            StartInfo s = new StartInfo { RetailerNumber = retailer, Address = "127.0.0.1", TcpipPort = Host.Port,
+                SizeOfNegBlock = "2", BackUpTran = 2, MsgBxTimeOut = 1000 };
+            if (set != null)
+                set(s);
+            using (StreamWriter w = new StreamWriter(wd + "START.txt"))
+                new XmlSerializer(typeof(StartInfo)).Serialize(w, s);
+            return s;
+        }
+
+        /// <summary>A transaction record as a tran file line: base64 of the fixed-width text.</summary>
+        public static string Record(string uid, string pan, string tranType, long amount)
+        {
+            string rec = uid.PadRight(23) + "0200" + pan.PadRight(19) + tranType + amount.ToString("D12")
+                + (pan + "=2812101").PadRight(37) + "376" + "01";
+            return Convert.ToBase64String(Encoding.ASCII.GetBytes(rec));
+        }
+
+        public string HostLog { get { return File.ReadAllText(HostData + "host.log"); } }
+
+        public void Dispose()
+        {
+            Host.Stop();
+            try { Directory.Delete(Root, true); } catch { }
+        }
+    }
+}
