@@ -14,9 +14,9 @@ set +e
 rc=${PIPESTATUS[0]}
 set -e
 # The closing line in the plain form: N passed, N failed.
-summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' /tmp/transemv-tests.log | tail -1)
-if [ -n "$summary" ]; then
-  read -r total errors failed skipped < <(echo "$summary" | grep -oE '[0-9]+' | tr '\n' ' ')
+summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' /tmp/transemv-tests.log | tail -1 || true)
+if [[ $summary =~ Total:\ ([0-9]+),\ Errors:\ ([0-9]+),\ Failed:\ ([0-9]+),\ Skipped:\ ([0-9]+) ]]; then
+  total=${BASH_REMATCH[1]} errors=${BASH_REMATCH[2]} failed=${BASH_REMATCH[3]} skipped=${BASH_REMATCH[4]}
   echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
 fi
 exit "$rc"

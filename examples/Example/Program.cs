@@ -9,7 +9,7 @@ namespace Example
     /// The library's one short example: calls TransEMVDLL as a point-of-sale program does and prints
     /// what comes back.
     ///   Example auth &lt;wd&gt; &lt;request&gt;                          (request: base64 of a transaction record)
-    ///   Example batch &lt;wd&gt; [tran file | ';'-separated records]
+    ///   Example batch &lt;wd&gt; [tran file | ';'-separated records] [SessionNumber=N [SessionDate=yyyyMMdd]]
     /// </summary>
     class Program
     {
@@ -37,8 +37,8 @@ namespace Example
             }
 
             // A ';'-separated string of records goes in as a web service sends it; a file name (it has a dot)
-            // names the tran file.
-            string tran = args.Length > 2 ? args[2] : null;
+            // names the tran file. SessionNumber=N [SessionDate=yyyyMMdd] are read by the library itself.
+            string tran = args.Length > 2 && !args[2].StartsWith("Session") ? args[2] : null;
             bool records = tran != null && tran.IndexOf(".") <= 0;
             TransEMVDLL batch = new TransEMVDLL(wd, records);
             StartBatchOut sbo;

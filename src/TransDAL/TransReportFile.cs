@@ -31,12 +31,12 @@ namespace TransDAL
             get { return m_WD + FileName; }
         }
 
-        /// <summary>Appends the report text; a duplicate run writes nothing.</summary>
+        /// <summary>Appends the report text, ending its last line; a duplicate run writes nothing.</summary>
         public bool WriteNewReport(TransReport r, ref string err, bool dup)
         {
             if (dup)
                 return true;
-            return Utils.Utils.FileWrite(FullPath, true, r.data, ref err);
+            return Utils.Utils.FileWrite(FullPath, true, r.data.EndsWith("\n") ? r.data : r.data + "\r\n", ref err);
         }
 
         /// <summary>Appends a line; a duplicate run writes nothing.</summary>

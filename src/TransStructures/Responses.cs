@@ -94,7 +94,7 @@ namespace TransStructures
             else
                 LastBlock = true;
             Count = count;
-            Data = BitConverter.ToString(d, pos, count * GetDataLength()).Replace("-", "");
+            Data = count == 0 ? "" : BitConverter.ToString(d, pos, count * GetDataLength()).Replace("-", "");
         }
     }
 

@@ -206,8 +206,6 @@ namespace HostStub
         static TransEMVMsg Make(int code, int app, int seq, byte[] data, string error = NoError, int reason = 0, int field = 0)
         {
             TransEMVMsg m = new TransEMVMsg(code, 0);
-            if (m.HeaderBody == null)
-                m.HeaderBody = new TransHdrBody();
             m.Header.Error = error;
             m.HeaderBody.AppMsgId = app;
             m.HeaderBody.MsgSeq = seq;
@@ -222,9 +220,12 @@ namespace HostStub
             return Make(code, (int)AppMsgID.CheckingCode_9999, 1, null, Failed, 5);
         }
 
+        /// <summary>Closes an exchange: 9999 under its code, with the code as reason (as the terminal checks),
+        /// reason 0 under 9999 and 1400.</summary>
         static TransEMVMsg Done(int code)
         {
-            return Make(code, (int)AppMsgID.CheckingCode_9999, 1, null);
+            return Make(code, (int)AppMsgID.CheckingCode_9999, 1, null, NoError,
+                code == (int)MsgCode.CheckingCode_9999 || code == (int)MsgCode.TransactionCheckingMsg_1400 ? 0 : code);
         }
 
         /// <summary>Sends the next pending reply as the answer to req.</summary>
@@ -256,11 +257,15 @@ namespace HostStub
         }
 
         #region log, files, state
+        /// <summary>Also write the log lines to the console (the program does; tests read host.log).</summary>
+        public bool LogToConsole;
+
         void Log(string line)
         {
             lock (m_LogLock)
             {
-                Console.WriteLine(line);
+                if (LogToConsole)
+                    Console.WriteLine(line);
                 try
                 {
                     File.AppendAllText(Path.Combine(m_DataDir, "host.log"), DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss.fff ") + line + Environment.NewLine);

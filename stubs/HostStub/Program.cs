@@ -28,6 +28,7 @@ namespace HostStub
             catch { }
             X509Certificate2 cert = args.Length == 5 ? new X509Certificate2(args[3], args[4]) : null;
             HostServer server = new HostServer(port, args[1], cert);
+            server.LogToConsole = true;
             server.Start();
             Console.WriteLine("listening " + server.Port);
 

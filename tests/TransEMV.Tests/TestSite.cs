@@ -52,6 +52,19 @@ namespace TransEMV.Tests
 
         public string HostLog { get { return File.ReadAllText(HostData + "host.log"); } }
 
+        /// <summary>Writes a file of the stand-in's data folder.</summary>
+        public void HostFile(string name, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(HostData + name));
+            File.WriteAllText(HostData + name, text);
+        }
+
+        /// <summary>How many times the stand-in's log shows this text.</summary>
+        public int HostLogCount(string text)
+        {
+            return HostLog.Split(new[] { text }, StringSplitOptions.None).Length - 1;
+        }
+
         public void Dispose()
         {
             Host.Stop();

@@ -1,0 +1,50 @@
+using System.Text;
+using Xunit;
+
+namespace TransEMV.Tests
+{
+    /// <summary>AuthReq through TransEMVDLL against the host's stand-in.</summary>
+    public class AuthTests
+    {
+        [Fact]
+        public void ApprovedAndRefusedRequests()
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.HostFile("blacklist.txt", "1 +4580000000000666\n");
+                TransEMVDLL dll = new TransEMVDLL(site.Wd);
+                byte[] outData;
+                int reason, field;
+
+                int rc = dll.AuthReq(Encoding.ASCII.GetBytes(TestSite.Record("UID-A", "4580123456789012", "00", 7700)), out outData, out reason, out field);
+                Assert.Equal(0, rc);
+                Assert.Equal(0, reason);
+                string reply = Encoding.ASCII.GetString(outData);
+                Assert.StartsWith("UID-A".PadRight(23) + "000", reply);
+                Assert.EndsWith("000000007700", reply);
+
+                rc = dll.AuthReq(Encoding.ASCII.GetBytes(TestSite.Record("UID-B", "4580000000000666", "00", 100)), out outData, out reason, out field);
+                Assert.Equal(1, rc);
+                Assert.Equal(3, reason);
+                Assert.Equal(2, field);
+                Assert.Contains("Reason Code: 3", dll.InfoText);
+            }
+        }
+
+        [Fact]
+        public void NoHostListeningIsACommunicationFailure()
+        {
+            using (TestSite site = new TestSite())
+            {
+                site.Host.Stop();
+                TransEMVDLL dll = new TransEMVDLL(site.Wd);
+                byte[] outData;
+                int reason, field;
+                int rc = dll.AuthReq(Encoding.ASCII.GetBytes(TestSite.Record("UID-A", "4580123456789012", "00", 7700)), out outData, out reason, out field);
+                Assert.Equal(2, rc);
+                Assert.Null(outData);
+                Assert.Contains("Connected", dll.InfoText);
+            }
+        }
+    }
+}
