@@ -153,23 +153,19 @@ namespace HostStub
             int code = (int)MsgCode.TransactionSendMsg_1000;
             List<TransEMVMsg> r = new List<TransEMVMsg>();
 
-            DynamicMishudarMasofInfo dyn = ReadXml<DynamicMishudarMasofInfo>("DynamicMishudarMasof.xml");
-            if (dyn != null)
-            {
-                dyn.BlackListGen = bl.Gen;
-                dyn.HostDateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
-                dyn.Version += bl.Gen + (dyn.download == "1" ? (int)counter : 0);
-                if (dyn.Version > jenr.DynamicMishudarMasofVer)
-                    r.Add(Make(code, (int)AppMsgID.DynamicMishudarMasof_1002, 1, XmlBytes(dyn)));
-            }
-            ParammClalimInfo par = ReadXml<ParammClalimInfo>("ParammClalim.xml");
-            if (par != null)
-            {
-                par.num_of_neg_records = bl.Current.Count;
-                par.Version += bl.Gen;
-                if (par.Version > jenr.ParammClalimVer)
-                    r.Add(Make(code, (int)AppMsgID.ParammClalim_1003, 1, XmlBytes(par)));
-            }
+            // The dynamic terminal parameters always exist; they carry the blacklist generation.
+            DynamicMishudarMasofInfo dyn = ReadXml<DynamicMishudarMasofInfo>("DynamicMishudarMasof.xml") ?? new DynamicMishudarMasofInfo();
+            dyn.BlackListGen = bl.Gen;
+            dyn.HostDateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
+            dyn.Version += bl.Gen + (dyn.download == "1" ? (int)counter : 0);
+            if (dyn.Version > jenr.DynamicMishudarMasofVer)
+                r.Add(Make(code, (int)AppMsgID.DynamicMishudarMasof_1002, 1, XmlBytes(dyn)));
+            // The general parameters always exist; their record count follows the blacklist.
+            ParammClalimInfo par = ReadXml<ParammClalimInfo>("ParammClalim.xml") ?? new ParammClalimInfo();
+            par.num_of_neg_records = bl.Current.Count;
+            par.Version += bl.Gen;
+            if (par.Version > jenr.ParammClalimVer)
+                r.Add(Make(code, (int)AppMsgID.ParammClalim_1003, 1, XmlBytes(par)));
             for (int i = 1; i <= 8; i++)
             {
                 TkefimInfo tk = ReadXml<TkefimInfo>("Tkefim" + i + ".xml");
@@ -366,7 +362,7 @@ namespace HostStub
             long baseGen = gen;
             if (restart == (int)NegRestartCode.Reset)
             {
-                if (gen == 0 || gen > bl.Gen)
+                if (gen != bl.Gen && (gen == 0 || gen > bl.Gen))
                     AddBlocks(r, AppMsgID.ModelBin_1604, bl.Current, (int)size, 1, bl.Gen, true);
                 else if (gen < bl.Gen)
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using BLL;
 using EmvTran;
@@ -158,12 +157,6 @@ namespace TransEMV.Tests
             Assert.True(tran.convertTranRecord("not base64!", ref data, ref iso) < 0);
         }
 
-        static string Hash(string card)
-        {
-            using (SHA1 sha = SHA1.Create())
-                return BitConverter.ToString(sha.ComputeHash(Encoding.ASCII.GetBytes(card))).Replace("-", "");
-        }
-
         static string HexRecord(string card)
         {
             return card.PadRight(20, 'F') + "00";
@@ -193,9 +186,9 @@ namespace TransEMV.Tests
                 neg.CloseFile();
                 removals.CloseFile();
 
-                Assert.Equal(new[] { Hash("4580000000000001"), Hash("4580000000000003") }, kept);
+                Assert.Equal(new[] { TestSite.Hash("4580000000000001"), TestSite.Hash("4580000000000003") }, kept);
                 Assert.Single(removals.negRecs);
-                Assert.Equal(Hash("4580000000000009"), removals.negRecs[0].CardNumber);
+                Assert.Equal(TestSite.Hash("4580000000000009"), removals.negRecs[0].CardNumber);
             }
             finally
             {

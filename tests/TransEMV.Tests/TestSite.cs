@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Serialization;
 using HostStub;
 using Model;
+using ModelInsideData;
+using TransDAL;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -48,6 +52,26 @@ namespace TransEMV.Tests
             string rec = uid.PadRight(23) + "0200" + pan.PadRight(19) + tranType + amount.ToString("D12")
                 + (pan + "=2812101").PadRight(37) + "376" + "01";
             return Convert.ToBase64String(Encoding.ASCII.GetBytes(rec));
+        }
+
+        /// <summary>The cards NEG.bin of wd holds, as their hashes.</summary>
+        public static List<string> NegCards(string wd)
+        {
+            List<string> cards = new List<string>();
+            HashNegFile neg = new HashNegFile(wd + "NEG.bin");
+            neg.OpenFile(false, FileAccess.Read);
+            for (NegHashInfo r = neg.ReadNextRecord(); r != null; r = neg.ReadNextRecord())
+                cards.Add(r.CardNumber);
+            neg.CloseFile();
+            cards.Sort();
+            return cards;
+        }
+
+        /// <summary>A card as NEG.bin holds it: SHA-1 of its digits, hex.</summary>
+        public static string Hash(string card)
+        {
+            using (SHA1 sha = SHA1.Create())
+                return BitConverter.ToString(sha.ComputeHash(Encoding.ASCII.GetBytes(card))).Replace("-", "");
         }
 
         public string HostLog { get { return File.ReadAllText(HostData + "host.log"); } }
