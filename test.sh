@@ -7,6 +7,13 @@ dotnet build tests/TransEMV.Tests/TransEMV.Tests.csproj -nologo -v q -clp:NoSumm
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export MONO_IOMAP=all
+# The printing test prints to a cups-pdf queue named PDF (jobs land in $HOME/PDF): set up here when cups is
+# installed and the queue is not there yet.
+if command -v cupsd > /dev/null && ! lpstat -p PDF > /dev/null 2>&1; then
+  pgrep -x cupsd > /dev/null || cupsd
+  sleep 2
+  lpadmin -p PDF -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd -E 2> /dev/null || true
+fi
 run=(mono "$runner" tests/TransEMV.Tests/bin/Debug/net48/TransEMV.Tests.dll -noshadow "$@")
 [ -n "${DISPLAY:-}" ] || run=(xvfb-run -a -s "-screen 0 1024x768x24" "${run[@]}")
 set +e

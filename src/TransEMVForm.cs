@@ -49,6 +49,13 @@ namespace TransEMV
                 m_tim.Interval = 2000;
                 m_tim.Start();
             }
+            // Mono makes a hidden label's handle only when it is shown, and until then InvokeRequired is
+            // false on the worker thread and its messages are dropped: the handles are made here.
+            IntPtr h = DisplayProccessMsg.Handle;
+            h = DisplayMsgCode.Handle;
+            h = DisplayMsgBlock.Handle;
+            // Mono also wraps an AutoSize label's text to the width of its MinimumSize.
+            DisplayMsgCode.MinimumSize = DisplayMsgBlock.MinimumSize = System.Drawing.Size.Empty;
             // Set last so that waiters in DisplayProc see the timer already set up.
             isLoad = true;
         }
@@ -214,9 +221,10 @@ namespace TransEMV
                 try
                 {
                     // When called on the UI thread, or after the handle is gone, InvokeRequired is
-                    // false and nothing is closed.
+                    // false and nothing is closed. The close is posted, not waited for: Mono raises
+                    // FormClosed inside Close, and its handler takes the lock held here.
                     if (!isClosed && DisplayProccessMsg.InvokeRequired && DisplayFinalMsg.InvokeRequired && DisplayMsgBlock.InvokeRequired && DisplayMsgCode.InvokeRequired)
-                        DisplayProccessMsg.Invoke(new MethodInvoker(() => { Close(); }));
+                        DisplayProccessMsg.BeginInvoke(new MethodInvoker(() => { Close(); }));
                 }
                 catch
                 {

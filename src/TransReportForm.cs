@@ -17,8 +17,9 @@ namespace TransEMV
             m_ReportBox.Multiline = true;
             m_ReportBox.ReadOnly = true;
             m_ReportBox.BackColor = SystemColors.Window;
-            m_ReportBox.ScrollBars = ScrollBars.Both;
-            m_ReportBox.WordWrap = false;
+            // Vertical only: under Mono a horizontal scroll bar makes the box wait for an X event that the
+            // progress window's thread takes, and both windows hang.
+            m_ReportBox.ScrollBars = ScrollBars.Vertical;
             m_ReportBox.Dock = DockStyle.Fill;
             m_ReportBox.Font = new Font("Courier New", 10);
 
