@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml.Serialization;
 using HostStub;
@@ -25,10 +26,10 @@ namespace TransEMV.Tests
         public string HostData { get { return Root + "host/"; } }
         public string Wd { get { return Root + "wd/"; } }
 
-        public TestSite(long retailer = 1234567001, Action<StartInfo> set = null)
+        public TestSite(long retailer = 1234567001, Action<StartInfo> set = null, X509Certificate2 serverCert = null)
         {
             Directory.CreateDirectory(HostData);
-            Host = new HostServer(0, HostData);
+            Host = new HostServer(0, HostData, serverCert);
             Host.Start();
             Terminal(Wd, retailer, set);
         }
