@@ -3000,7 +3000,9 @@ namespace TransEMV
         {
             TransReportForm trfForm = new TransReportForm();
             trfForm.txtReport = (string)data;
-            trfForm.ShowDialog();
+            // Its own message loop on this thread: under Mono, ShowDialog here would disable the progress
+            // window on the caller's thread, and a disabled form ignores its one-minute Close.
+            Application.Run(trfForm);
         }
     }
 }

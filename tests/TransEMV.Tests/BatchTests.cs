@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Text;
 using BLL;
 using Model;
 using PRUtility;
@@ -57,6 +59,26 @@ namespace TransEMV.Tests
                 Assert.Equal(1, site.HostLogCount("SEND 1000/1003"));
                 Assert.Equal(1, site.HostLogCount("RECV 1400/1403"));
                 Assert.Equal(2, site.HostLogCount("RECV 1500/1501"));
+            }
+        }
+
+        [Fact]
+        public void MaskedBackupsAreKeptForBackUpTranSessions()
+        {
+            using (TestSite site = new TestSite(set: s => s.BackUpTran = 1))
+            {
+                string newest = null;
+                foreach (string uid in new[] { "UID-1", "UID-2" })
+                {
+                    File.WriteAllLines(site.Wd + "tran.txt", new[] { TestSite.Record(uid, "4580123456789012", "00", 100) });
+                    Assert.Equal(0, new TransEMVDLL(site.Wd).StartBatch());
+                    newest = Directory.GetFiles(site.Wd, "tran_*.bak").OrderBy(f => f).Last();
+                }
+                Assert.Equal(new[] { newest }, Directory.GetFiles(site.Wd, "tran_*.bak"));
+                string backup = Encoding.ASCII.GetString(System.Convert.FromBase64String(File.ReadAllText(newest).Trim()));
+                Assert.StartsWith("UID-2", backup);
+                Assert.Contains("4580129999999012", backup);
+                Assert.DoesNotContain("4580123456789012", backup);
             }
         }
 

@@ -73,6 +73,16 @@ namespace TransEMV.Tests
                 string err = "";
                 Assert.Null(new Start().GetStartInfo(ref err, wd));
                 Assert.NotEqual("", err);
+                using (StreamWriter w = new StreamWriter(wd + "START.txt"))
+                    new System.Xml.Serialization.XmlSerializer(typeof(StartInfo)).Serialize(w, new StartInfo { RetailerNumber = 1234567001,
+                        Address = "127.0.0.1", TcpipPort = 9100, ConnectByType = ConnectType.SSL, SizeOfNegBlock = "50", PrintOnScreen = true });
+                err = "";
+                StartInfo start = new Start().GetStartInfo(ref err, wd);
+                Assert.Equal("", err);
+                Assert.Equal("1234567001", start.RetailerNumber_s);
+                Assert.Equal(ConnectType.SSL, start.ConnectByType);
+                Assert.Equal(50, start.GetNegBlockValue());
+                Assert.True(start.PrintOnScreen);
 
                 err = "";
                 JENRInfo jenr = new JENR().GetJENRInfo(ref err, wd);
