@@ -35,7 +35,6 @@ namespace TransEMV
         /// </summary>
         public string txtReport
         {
-            get { return m_ReportBox.Text; }
             set
             {
                 m_ReportBox.Text = (value ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n");

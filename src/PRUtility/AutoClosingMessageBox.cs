@@ -38,8 +38,6 @@ namespace PRUtility
                     b.DialogResult = dr;
                     b.Size = new Size(btnW, btnH);
                     btns.Add(b);
-                    if (dr == DialogResult.Cancel)
-                        form.CancelButton = b;
                 }
 
                 Icon sysIcon = GetIcon(icon);
@@ -101,48 +99,24 @@ namespace PRUtility
 
         private static DialogResult[] GetResults(MessageBoxButtons buttons)
         {
-            switch (buttons)
-            {
-                case MessageBoxButtons.OKCancel:
-                    return new[] { DialogResult.OK, DialogResult.Cancel };
-                case MessageBoxButtons.AbortRetryIgnore:
-                    return new[] { DialogResult.Abort, DialogResult.Retry, DialogResult.Ignore };
-                case MessageBoxButtons.YesNoCancel:
-                    return new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel };
-                case MessageBoxButtons.YesNo:
-                    return new[] { DialogResult.Yes, DialogResult.No };
-                case MessageBoxButtons.RetryCancel:
-                    return new[] { DialogResult.Retry, DialogResult.Cancel };
-                default:
-                    return new[] { DialogResult.OK };
-            }
+            if (buttons == MessageBoxButtons.YesNo)
+                return new[] { DialogResult.Yes, DialogResult.No };
+            return new[] { DialogResult.OK };
         }
 
         private static string GetText(DialogResult dr)
         {
             switch (dr)
             {
-                case DialogResult.OK: return "אישור";
-                case DialogResult.Cancel: return "ביטול";
-                case DialogResult.Abort: return "בטל";
-                case DialogResult.Retry: return "נסה שוב";
-                case DialogResult.Ignore: return "התעלם";
                 case DialogResult.Yes: return "כן";
                 case DialogResult.No: return "לא";
-                default: return dr.ToString();
+                default: return "אישור";
             }
         }
 
         private static Icon GetIcon(MessageBoxIcon icon)
         {
-            switch (icon)
-            {
-                case MessageBoxIcon.Error: return SystemIcons.Error;
-                case MessageBoxIcon.Question: return SystemIcons.Question;
-                case MessageBoxIcon.Warning: return SystemIcons.Warning;
-                case MessageBoxIcon.Information: return SystemIcons.Information;
-                default: return null;
-            }
+            return icon == MessageBoxIcon.Error ? SystemIcons.Error : null;
         }
     }
 }
