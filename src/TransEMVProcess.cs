@@ -130,6 +130,8 @@ namespace TransEMV
                     Utils.Utils.FileWriteToLog(this.m_LogInfo.LogFile, "Update DATA Failed with Error :" + e.Message);
                 }
             } while (m_tranPtr.IsExist && m_tranPtr.NextPath() != -1);
+            // Back to the first terminal, whose directory the rest of StartBatch (printing) uses.
+            m_tranPtr.ind = 0;
         }
         public void UpdateDataFromNegPath(Terminal term)
         {

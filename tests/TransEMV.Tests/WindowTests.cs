@@ -121,8 +121,13 @@ namespace TransEMV.Tests
             string[] before = Directory.GetFiles(pdfDir);
             using (TestSite site = new TestSite(set: s => { s.PrintOnPrinter = true; s.PrinterName = "PDF"; }))
             {
+                // Two terminals: the first one's report is printed once all have run.
+                string t2 = site.Root + "t2/", root = site.Root + "pos/";
+                site.Terminal(t2, 2222222001);
+                Directory.CreateDirectory(root);
+                File.WriteAllLines(root + "TranPtr", new[] { site.Wd, t2 });
                 File.WriteAllLines(site.Wd + "tran.txt", new[] { TestSite.Record("UID-1", "4580123456789012", "00", 12500) });
-                Assert.Equal(0, new TransEMVDLL(site.Wd).StartBatch());
+                Assert.Equal(0, new TransEMVDLL(root).StartBatch());
                 Stopwatch wait = Stopwatch.StartNew();
                 string[] pdf;
                 while ((pdf = Directory.GetFiles(pdfDir).Except(before).ToArray()).Length == 0 && wait.ElapsedMilliseconds < 30000)
