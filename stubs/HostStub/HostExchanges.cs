@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
+using EmvTran;
 using Model;
 using TransStructures;
 
@@ -13,9 +14,12 @@ namespace HostStub
 {
     public partial class HostServer
     {
-        // Transaction record (decoded base64, 102 ASCII chars): UID 23 | MTI 4 | PAN 19 | TranType 2 |
-        // Amount 12 | Track2 37 | Currency 3 | Solek 2.
-        const int RecLen = 102, PanAt = 27, TypeAt = 46, AmountAt = 48, Track2At = 60, CurrencyAt = 97;
+        // Records are read by the library's own clsTran; the clear PAN (checked against the blacklist) starts
+        // after UID 23 and MTI 4.
+        const int PanAt = 27;
+        // The field in error for each of clsTran.convertTranRecord's failure codes (index: minus the code):
+        // base64, length, MTI, PAN, tran type, amount, currency, solek.
+        static readonly int[] BadRecordField = { 0, 0, 1, 0, 2, 3, 4, 49, 59 };
         const int DownloadBlock = 4096;
 
         /// <summary>Answers one received message: a request starts an exchange, an ack gets the next reply.</summary>
@@ -37,7 +41,7 @@ namespace HostStub
                     break;
                 case "1400/1401":
                     c.TranRetailer = Num(Field(data, 0, 10));
-                    c.Records = new List<string>();
+                    c.Records = new List<clsISO>();
                     Log("transactions header: retailer " + c.TranRetailer + " file " + Field(data, 10, 6) + " opened " + Field(data, 16, 8));
                     replies = new List<TransEMVMsg> { Done((int)MsgCode.TransactionCheckingMsg_1400) };
                     break;
@@ -86,49 +90,20 @@ namespace HostStub
         {
             int code = (int)MsgCode.ConnectionReq_2000, app = (int)AppMsgID.ConnectionReq_2000;
             byte[] rec = null;
-            try
-            {
-                if (b64.Trim() != "")
-                    rec = Convert.FromBase64String(b64.Trim());
-            }
-            catch (FormatException) { }
+            clsISO iso = null;
+            int rc = b64.Trim() == "" ? -1 : new clsTran().convertTranRecord(b64, ref rec, ref iso);
             TransEMVMsg reply;
-            if (rec == null)
-                reply = Make(code, app, 1, null, Failed, 5, 0);
-            else if (rec.Length != RecLen)
-                reply = Make(code, app, 1, null, Failed, 5, 1);
+            if (rc < 0)
+                reply = Make(code, app, 1, null, Failed, 5, BadRecordField[-rc]);
+            else if (LoadBlacklist().Current.Contains(Encoding.ASCII.GetString(rec, PanAt, 19).Trim()))
+                reply = Make(code, app, 1, null, Failed, 3, 2);
             else
             {
-                string r = Encoding.ASCII.GetString(rec);
-                int field = BadField(r);
-                if (field != 0)
-                    reply = Make(code, app, 1, null, Failed, 5, field);
-                else if (LoadBlacklist().Current.Contains(r.Substring(PanAt, 19).Trim()))
-                    reply = Make(code, app, 1, null, Failed, 3, 2);
-                else
-                {
-                    string approval = (Convert.ToUInt32(Sha256Hex(rec).Substring(0, 8), 16) % 1000000).ToString("D6");
-                    reply = Make(code, app, 1, Encoding.ASCII.GetBytes(r.Substring(0, 23) + "000" + approval + r.Substring(AmountAt, 12)));
-                }
+                string approval = (Convert.ToUInt32(Sha256Hex(rec).Substring(0, 8), 16) % 1000000).ToString("D6");
+                reply = Make(code, app, 1, Encoding.ASCII.GetBytes(iso.uid + "000" + approval + iso.transAmount_04.value));
             }
             Log("auth: " + (reply.Header.Error == NoError ? "approved" : "refused, reason " + reply.HeaderBody.Reason + " field " + reply.HeaderBody.FieldInErr));
             return new List<TransEMVMsg> { reply };
-        }
-
-        /// <summary>0 when the record's fields are valid, else the field number (2 PAN, 3 type, 4 amount, 49 currency).</summary>
-        static int BadField(string r)
-        {
-            string pan = r.Substring(PanAt, 19).TrimEnd();
-            if (pan.Length < 12 || !pan.All(char.IsDigit))
-                return 2;
-            string type = r.Substring(TypeAt, 2);
-            if (type != "00" && type != "20")
-                return 3;
-            if (!r.Substring(AmountAt, 12).All(char.IsDigit))
-                return 4;
-            if (!r.Substring(CurrencyAt, 3).All(char.IsDigit))
-                return 49;
-            return 0;
         }
         #endregion
 
@@ -186,7 +161,7 @@ namespace HostStub
             int code = (int)MsgCode.TransactionCheckingMsg_1400;
             if (c.Records == null)
             {
-                c.Records = new List<string>();
+                c.Records = new List<clsISO>();
                 c.TranRetailer = c.Retailer;
             }
             // BodyCount 4 | Count 4 | BlockTotal 14 | per record: RecLen 4 + record bytes
@@ -195,13 +170,17 @@ namespace HostStub
             if (count < 0)
                 return Refuse(code);
             int pos = 22;
-            List<string> recs = new List<string>();
+            List<clsISO> recs = new List<clsISO>();
             for (int i = 0; i < count; i++)
             {
                 long len = pos + 4 <= d.Length ? Num(Encoding.ASCII.GetString(d, pos, 4)) : -1;
                 if (len < 0 || pos + 4 + len > d.Length)
                     return Refuse(code);
-                recs.Add(Encoding.ASCII.GetString(d, pos + 4, (int)len));
+                // A record that does not convert stays null: it is counted, with no amount.
+                clsISO iso = null;
+                byte[] rec = null;
+                new clsTran().convertTranRecord(Convert.ToBase64String(d, pos + 4, (int)len), ref rec, ref iso);
+                recs.Add(iso);
                 pos += 4 + (int)len;
             }
             c.Records.AddRange(recs);
@@ -211,13 +190,13 @@ namespace HostStub
 
         TransEMVMsg AmountsCheck(Conn c, string d)
         {
-            List<string> recs = c.Records ?? new List<string>();
+            List<clsISO> recs = c.Records ?? new List<clsISO>();
             long tNum = Num(Field(d, 0, 8)), tCredit = Num(Field(d, 8, 14)), tDebit = Num(Field(d, 22, 14));
             long hCredit = 0, hDebit = 0;
-            foreach (string r in recs)
+            foreach (clsISO r in recs)
             {
-                long amount = r.Length == RecLen ? Math.Max(0, Num(r.Substring(AmountAt, 12))) : 0;
-                if (r.Length == RecLen && r.Substring(TypeAt, 2) == "20")
+                long amount = r == null ? 0 : long.Parse(r.transAmount_04.value);
+                if (r != null && r.tranType_03.value == "20")
                     hDebit += amount;
                 else
                     hCredit += amount;
@@ -228,7 +207,9 @@ namespace HostStub
             if (ok)
             {
                 session = NextState(retailer, "session.txt");
-                File.WriteAllLines(StateFile(retailer, "session_" + session + ".txt", true), recs.Select(MaskRecord).ToArray());
+                // The host keeps what the report shows: masked PAN, tran type, amount.
+                File.WriteAllLines(StateFile(retailer, "session_" + session + ".txt", true), recs.Where(r => r != null)
+                    .Select(r => r.pan_02.value + " " + r.tranType_03.value + " " + r.transAmount_04.value).ToArray());
             }
             c.Records = null;
             Log("amounts check: terminal " + tNum + "/" + tCredit + "/" + tDebit + ", host " + recs.Count + "/" + hCredit + "/" + hDebit
@@ -236,25 +217,6 @@ namespace HostStub
             string data = (ok ? "0" : "1") + session.ToString("D8") + Math.Max(0, tNum).ToString("D8") + recs.Count.ToString("D8")
                 + Math.Max(0, tCredit).ToString("D14") + hCredit.ToString("D14") + Math.Max(0, tDebit).ToString("D14") + hDebit.ToString("D14");
             return Make((int)MsgCode.TransactionCheckingMsg_1400, (int)AppMsgID.FileChanged_1404, 1, Encoding.ASCII.GetBytes(data));
-        }
-
-        static string Mask(string pan)
-        {
-            if (pan.Length <= 10)
-                return pan;
-            return pan.Substring(0, 6) + new string('*', pan.Length - 10) + pan.Substring(pan.Length - 4);
-        }
-
-        /// <summary>The record with its PAN and track 2 masked, as the host keeps it.</summary>
-        static string MaskRecord(string r)
-        {
-            if (r.Length != RecLen)
-                return new string('?', RecLen);
-            string pan = r.Substring(PanAt, 19).TrimEnd();
-            string t2 = r.Substring(Track2At, 37).TrimEnd();
-            int eq = t2.IndexOf('=');
-            string t2m = eq < 0 ? Mask(t2) : Mask(t2.Substring(0, eq)) + "=" + new string('*', t2.Length - eq - 1);
-            return r.Substring(0, PanAt) + Mask(pan).PadRight(19) + r.Substring(TypeAt, Track2At - TypeAt) + t2m.PadRight(37) + r.Substring(CurrencyAt);
         }
         #endregion
 
@@ -272,16 +234,16 @@ namespace HostStub
             {
                 lines.Add("מספר סשן " + session);
                 long count = 0, credit = 0, debit = 0;
-                foreach (string r in File.ReadAllLines(file).Where(l => l.Length == RecLen))
+                foreach (string[] r in File.ReadAllLines(file).Select(l => l.Split(' ')).Where(f => f.Length == 3))
                 {
-                    bool refund = r.Substring(TypeAt, 2) == "20";
-                    long amount = Math.Max(0, Num(r.Substring(AmountAt, 12)));
+                    bool refund = r[1] == "20";
+                    long amount = long.Parse(r[2]);
                     count++;
                     if (refund)
                         debit += amount;
                     else
                         credit += amount;
-                    lines.Add(r.Substring(PanAt, 19).Trim() + " " + (refund ? "זיכוי" : "חיוב") + " " + Shekels(amount));
+                    lines.Add(r[0] + " " + (refund ? "זיכוי" : "חיוב") + " " + Shekels(amount));
                 }
                 lines.Add("סה\"כ עסקאות " + count);
                 lines.Add("סה\"כ חיוב " + Shekels(credit));

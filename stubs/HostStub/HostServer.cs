@@ -47,7 +47,7 @@ namespace HostStub
             public Queue<TransEMVMsg> Pending = new Queue<TransEMVMsg>();
             public TransEMVMsg LastSent;
             public TransEMVMsg DropAfter;
-            public List<string> Records;
+            public List<EmvTran.clsISO> Records;
             public long TranRetailer;
             public bool Closed;
         }
