@@ -67,7 +67,7 @@ namespace BLL
                     return null;
                 }
             }
-            if (string.IsNullOrEmpty(text) || text.Trim(' ', '\t', '\r', '\n', '\0', '\uFEFF') == "")
+            if (text.Trim(' ', '\t', '\r', '\n', '\0', '\uFEFF') == "")
             {
                 if (bNewWhenMissing)
                     return new T();

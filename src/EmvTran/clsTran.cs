@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using TransStructures;
 
 namespace EmvTran
 {
@@ -121,17 +122,17 @@ namespace EmvTran
             string currency = Cut(s, ref pos, LEN_CURRENCY);
             string solek = Cut(s, ref pos, LEN_SOLEK);
 
-            if (!IsDigits(mti))
+            if (!MsgUtils.IsDigits(mti))
                 return Fail(-3, "MTI", mti);
-            if (pan.Length < 12 || !IsDigits(pan))
+            if (pan.Length < 12 || !MsgUtils.IsDigits(pan))
                 return Fail(-4, "PAN", "");
             if (tranType != "00" && tranType != "20")
                 return Fail(-5, "TranType", tranType);
-            if (!IsDigits(amount))
+            if (!MsgUtils.IsDigits(amount))
                 return Fail(-6, "Amount", amount);
-            if (!IsDigits(currency))
+            if (!MsgUtils.IsDigits(currency))
                 return Fail(-7, "Currency", currency);
-            if (!IsDigits(solek))
+            if (!MsgUtils.IsDigits(solek))
                 return Fail(-8, "Solek", solek);
 
             if (iso == null)
@@ -193,14 +194,6 @@ namespace EmvTran
                 return false;
             sb.Append(number ? v.PadLeft(len, '0') : v.PadRight(len, ' '));
             return true;
-        }
-
-        private static bool IsDigits(string s)
-        {
-            foreach (char c in s)
-                if (c < '0' || c > '9')
-                    return false;
-            return s.Length > 0;
         }
 
         /// <summary>Every digit but the first 6 and the last 4 becomes '*'.</summary>

@@ -44,7 +44,7 @@ namespace TransDAL
                 {
                     string rec = hexRecords.Substring(i * TEXT_REC_LEN, TEXT_REC_LEN).ToUpperInvariant();
                     string card = rec.Substring(0, TEXT_REC_LEN - 2).TrimEnd('F');
-                    if (card.Length == 0 || !IsDigits(card))
+                    if (card.Length == 0 || !TransStructures.MsgUtils.IsDigits(card))
                         throw new FormatException("Bad blacklist record " + (i + 1));
                     byte[] hash = sha.ComputeHash(Encoding.ASCII.GetBytes(card));
                     Array.Copy(hash, 0, result, i * NegHashInfo.GetLength(), NegHashInfo.HASH_LEN);
@@ -52,14 +52,6 @@ namespace TransDAL
                 }
             }
             return result;
-        }
-
-        private static bool IsDigits(string s)
-        {
-            foreach (char c in s)
-                if (c < '0' || c > '9')
-                    return false;
-            return true;
         }
 
         /// <summary>

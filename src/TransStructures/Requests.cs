@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Xml;
-using System.Xml.Serialization;
 using Model;
 
 namespace TransStructures
@@ -62,19 +60,10 @@ namespace TransStructures
         public TransBatchMsg(int code, int appId, JENRInfo jenr, StartInfo start, bool ws, ref string err)
             : base(code, appId, 0)
         {
-            try
-            {
-                using (MemoryStream ms = new MemoryStream())
-                {
-                    using (XmlWriter w = XmlWriter.Create(ms, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
-                        new XmlSerializer(typeof(JENRInfo)).Serialize(w, jenr);
-                    BufData = ms.ToArray();
-                }
-            }
-            catch (Exception e)
-            {
-                err = e.Message + (e.InnerException != null ? " " + e.InnerException.Message : "");
-            }
+            string xml = new BLL.JENR().GetDataFromObject(jenr);
+            if (xml == "")
+                err = "JENR data could not be written as XML";
+            BufData = Encoding.UTF8.GetBytes(xml);
         }
     }
 

@@ -22,7 +22,7 @@ namespace TransStructures
     {
         public long SessionNumber;
         public SessionInfo SessionInfo = new SessionInfo();
-        char m_Status;
+        bool m_OK;
 
         /// <summary>null when d is short or not digits.</summary>
         public static TransactionOKResponse CreateIfMatch(byte[] d)
@@ -36,13 +36,13 @@ namespace TransStructures
                 || !MsgUtils.ReadNum(d, ref pos, 14, out si.tCreditSums) || !MsgUtils.ReadNum(d, ref pos, 14, out si.hCreditSums)
                 || !MsgUtils.ReadNum(d, ref pos, 14, out si.tDebitSums) || !MsgUtils.ReadNum(d, ref pos, 14, out si.hDebitSums))
                 return null;
-            r.m_Status = (char)('0' + status);
+            r.m_OK = status == 0;
             return r;
         }
         /// <summary>True when the host's totals match the terminal's.</summary>
         public bool bOK()
         {
-            return m_Status == '0';
+            return m_OK;
         }
     }
 

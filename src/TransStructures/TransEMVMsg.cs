@@ -142,6 +142,7 @@ namespace TransStructures
         {
             return (s ?? "").PadRight(len).Substring(0, len);
         }
+        /// <summary>True when every char of s is a digit.</summary>
         internal static bool IsDigits(string s)
         {
             foreach (char c in s)
