@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Builds the example and the host's stand-in (stubs/HostStub), starts the stand-in on 127.0.0.1:17900 with a
 # copy of examples/hostdata, and runs the example on a copy of examples/sample (its START.txt points there):
-# an approved and a refused authorization, a batch from tran.txt, a second batch with nothing to send, and
-# a batch of ';'-separated records (one of them bad) as a web service sends them.
+# a first session with nothing to send (a tran file is sent only once a session has put START's retailer in
+# JENR.txt), an approved and a refused authorization, a batch from tran.txt, and a batch of ';'-separated
+# records (one of them bad) as a web service sends them.
 # run.sh --windows: one batch with START's DynamicPrint, PrintOnScreen and PrintOnPrinter (queue PDF) on, under
 # Xvfb when no display is set; screenshots of the progress and report windows are left in the temporary folder.
 set -euo pipefail
@@ -20,6 +21,8 @@ trap 'kill $host 2>/dev/null; echo "files in $tmp"' EXIT
 until grep -q listening "$tmp/host.out"; do sleep 0.2; done
 cd "$tmp"
 example="mono $OLDPWD/examples/Example/bin/Debug/net48/Example.exe"
+echo "== batch, first session: nothing to send (tran.txt held aside)"
+mv wd/tran.txt . && $example batch "$tmp/wd" && mv tran.txt wd/
 record() { printf '%-23s0200%-19s%s%012d%-37s37601' "$1" "$2" "$3" "$4" "$2=2812101" | base64 -w0; }
 if [ "${1:-}" = --windows ]; then
   sed -i 's|<DynamicPrint>false|<DynamicPrint>true|; s|<PrintOnScreen>false|<PrintOnScreen>true|;
@@ -34,6 +37,5 @@ fi
 echo "== auth, approved";  $example auth "$tmp/wd" "$(record 0001-20261213-000000009 4580123456789012 00 7700)"
 echo "== auth, blacklisted card";  $example auth "$tmp/wd" "$(record 0001-20261213-000000010 4580000000000666 00 100)"
 echo "== batch, tran.txt";  $example batch "$tmp/wd"
-echo "== batch, nothing to send";  $example batch "$tmp/wd"
 echo "== batch, records string with one bad record"
 $example batch "$tmp/wd" "$(record 0001-20261213-000000011 4580123456789012 00 300);bm90IGEgcmVjb3Jk;$(record 0001-20261213-000000012 5326100000000014 20 50)"

@@ -201,6 +201,8 @@ namespace TransEMV
                 // waits.
                 bool bOut = (terminalData != null && terminalData.Start != null && terminalData.Start.DynamicPrint);
                 m_InfoText = "";
+                // The log's info text gathers for the whole object: each call hands back its own lines.
+                m_logInfo.m_InfoText = "";
 
                 if (InData == null)
                     Utils.Utils.FileWriteToLog(LogFile, "InData is null");

@@ -2516,7 +2516,7 @@ namespace TransEMV
                 }
                 tran.folderName = CurWorkDirectory;
                 
-                if (terminalData.Jenr.Retailer != 0 && System.IO.File.Exists(tran.folderName+tran.fileName))
+                if (System.IO.File.Exists(tran.folderName+tran.fileName))
                 {
                     Utils.Utils.FileWriteToLog(m_LogInfo, "'" + tran.folderName + tran.fileName + "' file exists and retailer number changed , check retailer", false);
                     EditResumeFailed("נמצא קובץ תנועות, כאשר מספר מסוף שונה");

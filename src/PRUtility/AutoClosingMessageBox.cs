@@ -28,13 +28,14 @@ namespace PRUtility
                 form.MinimizeBox = false;
                 form.ShowInTaskbar = false;
                 form.TopMost = true;
-                form.StartPosition = owner == null ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent;
+                form.StartPosition = FormStartPosition.CenterScreen;
 
                 List<Button> btns = new List<Button>();
-                foreach (DialogResult dr in GetResults(buttons))
+                // The caller asks Yes or No.
+                foreach (DialogResult dr in new[] { DialogResult.Yes, DialogResult.No })
                 {
                     Button b = new Button();
-                    b.Text = GetText(dr);
+                    b.Text = dr == DialogResult.Yes ? "כן" : "לא";
                     b.DialogResult = dr;
                     b.Size = new Size(btnW, btnH);
                     btns.Add(b);
@@ -72,8 +73,7 @@ namespace PRUtility
                     form.Controls.Add(btns[i]);
                 }
 
-                int def = defaultButton == MessageBoxDefaultButton.Button3 ? 2 : defaultButton == MessageBoxDefaultButton.Button2 ? 1 : 0;
-                Button defBtn = btns[Math.Min(def, btns.Count - 1)];
+                Button defBtn = btns[defaultButton == MessageBoxDefaultButton.Button2 ? 1 : 0];
                 form.AcceptButton = defBtn;
                 form.Load += (s, e) =>
                 {
@@ -91,26 +91,9 @@ namespace PRUtility
                     form.Close();
                 };
 
-                DialogResult res = owner != null ? form.ShowDialog(owner) : form.ShowDialog();
+                DialogResult res = form.ShowDialog();
                 timer.Stop();
                 return timedOut ? (DialogResult)0 : res;
-            }
-        }
-
-        private static DialogResult[] GetResults(MessageBoxButtons buttons)
-        {
-            if (buttons == MessageBoxButtons.YesNo)
-                return new[] { DialogResult.Yes, DialogResult.No };
-            return new[] { DialogResult.OK };
-        }
-
-        private static string GetText(DialogResult dr)
-        {
-            switch (dr)
-            {
-                case DialogResult.Yes: return "כן";
-                case DialogResult.No: return "לא";
-                default: return "אישור";
             }
         }
 

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Text;
 
 namespace PRUtility
 {
@@ -24,11 +22,8 @@ namespace PRUtility
         {
             try
             {
-                using (FileStream fs = new FileStream(m_Path, FileMode.CreateNew, FileAccess.Write))
-                {
-                    byte[] b = Encoding.ASCII.GetBytes(Process.GetCurrentProcess().Id.ToString() + " " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "\r\n");
-                    fs.Write(b, 0, b.Length);
-                }
+                using (new FileStream(m_Path, FileMode.CreateNew, FileAccess.Write))
+                { }
                 return true;
             }
             catch (Exception e)

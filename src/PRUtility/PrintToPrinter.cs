@@ -41,14 +41,7 @@ namespace PRUtility
                 using (m_Font = new Font("Courier New", 10))
                 {
                     if (!string.IsNullOrEmpty(m_PrinterName))
-                    {
-                        if (!IsInstalled(m_PrinterName))
-                        {
-                            err = "Printer not found: " + m_PrinterName;
-                            return false;
-                        }
                         pd.PrinterSettings.PrinterName = m_PrinterName;
-                    }
                     if (string.IsNullOrEmpty(pd.PrinterSettings.PrinterName) || !pd.PrinterSettings.IsValid)
                     {
                         err = "Printer not valid: '" + pd.PrinterSettings.PrinterName + "'";
@@ -66,16 +59,6 @@ namespace PRUtility
                 err = e.Message;
                 return false;
             }
-        }
-
-        private static bool IsInstalled(string printerName)
-        {
-            foreach (string name in PrinterSettings.InstalledPrinters)
-            {
-                if (string.Equals(name, printerName, StringComparison.OrdinalIgnoreCase))
-                    return true;
-            }
-            return false;
         }
 
         private void PrintPage(object sender, PrintPageEventArgs e)

@@ -18,13 +18,11 @@ namespace TransDAL
         public const string STATIS_FILE = "Statis.xml";
         public const string TOTAL_FILE = "Total.xml";
         private string m_WD;
-        private string m_Name;
 
-        /// <param name="name">prefix of the file names ("" for the standard names)</param>
+        /// <param name="name">"" (the standard file names)</param>
         public StatisXml(string wd, string name)
         {
             m_WD = wd;
-            m_Name = name ?? "";
         }
 
         /// <summary>
@@ -42,7 +40,7 @@ namespace TransDAL
                 if (dup)
                     return true;
 
-                string path = m_WD + m_Name + STATIS_FILE;
+                string path = m_WD + STATIS_FILE;
                 XmlSerializer ser = new XmlSerializer(typeof(List<StatisInfo>));
                 List<StatisInfo> list = null;
                 string text = "";
@@ -71,7 +69,7 @@ namespace TransDAL
                 string err = "";
                 if (!Utils.Utils.FileWrite(path, false, ToXml(ser, list), ref err))
                     return false;
-                return Utils.Utils.FileWrite(m_WD + m_Name + TOTAL_FILE, false, totalXml, ref err);
+                return Utils.Utils.FileWrite(m_WD + TOTAL_FILE, false, totalXml, ref err);
             }
             catch
             {

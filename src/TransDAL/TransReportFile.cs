@@ -13,6 +13,8 @@ namespace TransDAL
     {
         private string m_WD;
         private string m_Retailer;
+        // A duplicate run leaves the main run's file alone: what it writes is kept here instead.
+        private string m_DupData = null;
 
         public TransReportFile(string wd, string retailer)
         {
@@ -31,21 +33,28 @@ namespace TransDAL
             get { return m_WD + FileName; }
         }
 
-        /// <summary>Appends the report text, ending its last line; a duplicate run writes nothing.</summary>
+        /// <summary>Appends the report text, ending its last line.</summary>
         public bool WriteNewReport(TransReport r, ref string err, bool dup)
         {
-            if (dup)
-                return true;
-            return Utils.Utils.FileWrite(FullPath, true, r.data.EndsWith("\n") ? r.data : r.data + "\r\n", ref err);
+            return Append(r.data.EndsWith("\n") ? r.data : r.data + "\r\n", ref err, dup);
         }
 
-        /// <summary>Appends a line; a duplicate run writes nothing.</summary>
+        /// <summary>Appends a line.</summary>
         public bool WriteReport(string line, out string err, bool dup)
         {
             err = "";
+            return Append(line + "\r\n", ref err, dup);
+        }
+
+        /// <summary>Appends text to the file; a duplicate run keeps it in memory instead.</summary>
+        private bool Append(string text, ref string err, bool dup)
+        {
             if (dup)
+            {
+                m_DupData += text;
                 return true;
-            return Utils.Utils.FileWriteLine(FullPath, true, line, ref err);
+            }
+            return Utils.Utils.FileWrite(FullPath, true, text, ref err);
         }
 
         public bool DeleteDump(out string err)
@@ -64,11 +73,13 @@ namespace TransDAL
             }
         }
 
-        /// <summary>The file's text, "" when there is none.</summary>
+        /// <summary>The file's text, "" when there is none; after a duplicate run's writes, their text.</summary>
         public string DumpData
         {
             get
             {
+                if (m_DupData != null)
+                    return m_DupData;
                 string s = "";
                 if (!File.Exists(FullPath) || !Utils.Utils.FileRead(FullPath, ref s))
                     return "";

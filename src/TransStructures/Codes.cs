@@ -11,10 +11,6 @@ namespace TransStructures
             {
                 case (int)ReasonFailed.NoFuther_1:
                     return "נדרשת התחלה מחדש";
-                case 3:
-                    return "כרטיס חסום";
-                case 5:
-                    return "שגיאה במבנה המסר";
                 case (int)ReasonFailed.NewRetailer_1023:
                     return "מסוף חדש";
                 case (int)ReasonFailed.NewBlackList_9999:

@@ -70,7 +70,6 @@ namespace TransStructures
         public string Data = "";
         public int HostBlackListGen;
         public bool LastBlock;
-        public int Count;
 
         public static int GetDataLength()
         {
@@ -93,7 +92,6 @@ namespace TransStructures
             }
             else
                 LastBlock = true;
-            Count = count;
             Data = count == 0 ? "" : BitConverter.ToString(d, pos, count * GetDataLength()).Replace("-", "");
         }
     }

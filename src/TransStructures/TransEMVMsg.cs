@@ -102,7 +102,7 @@ namespace TransStructures
         {
             if (msg == null || msg.BufData == null || msg.BufData.Length == 0)
                 return "";
-            string s = (send ? "Data" : "Received data") + " (" + msg.BufData.Length + ")";
+            string s = "Data (" + msg.BufData.Length + ")";
             if (HasCardData(msg))
                 return s;
             return s + ": " + ToLogText(msg.BufData, 60);

@@ -16,18 +16,20 @@ namespace TransEMV.Tests
                 byte[] outData;
                 int reason, field;
 
-                int rc = dll.AuthReq(Encoding.ASCII.GetBytes(TestSite.Record("UID-A", "4580123456789012", "00", 7700)), out outData, out reason, out field);
+                // One object for both, as a point-of-sale program keeps it: each call's InfoText is its own.
+                int rc = dll.AuthReq(Encoding.ASCII.GetBytes(TestSite.Record("UID-B", "4580000000000666", "00", 100)), out outData, out reason, out field);
+                Assert.Equal(1, rc);
+                Assert.Equal(3, reason);
+                Assert.Equal(2, field);
+                Assert.Contains("Reason Code: 3", dll.InfoText);
+
+                rc = dll.AuthReq(Encoding.ASCII.GetBytes(TestSite.Record("UID-A", "4580123456789012", "00", 7700)), out outData, out reason, out field);
                 Assert.Equal(0, rc);
                 Assert.Equal(0, reason);
                 string reply = Encoding.ASCII.GetString(outData);
                 Assert.StartsWith("UID-A".PadRight(23) + "000", reply);
                 Assert.EndsWith("000000007700", reply);
-
-                rc = dll.AuthReq(Encoding.ASCII.GetBytes(TestSite.Record("UID-B", "4580000000000666", "00", 100)), out outData, out reason, out field);
-                Assert.Equal(1, rc);
-                Assert.Equal(3, reason);
-                Assert.Equal(2, field);
-                Assert.Contains("Reason Code: 3", dll.InfoText);
+                Assert.Equal("", dll.InfoText);
             }
         }
 

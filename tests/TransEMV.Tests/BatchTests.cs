@@ -20,18 +20,29 @@ namespace TransEMV.Tests
         }
 
         [Fact]
-        public void TranFileSessionThenASessionWithNothingNew()
+        public void FirstSessionWithNothingToSendThenTheTranFile()
         {
             // AutoSetDateTime asks for the Windows clock call, which does nothing here: the session goes on.
             using (TestSite site = new TestSite(set: s => s.AutoSetDateTime = true))
             {
                 HostParameters(site);
-                File.WriteAllLines(site.Wd + "tran.txt", new[] {
+                string[] records = new[] {
                     TestSite.Record("UID-1", "4580123456789012", "00", 12500),
                     TestSite.Record("UID-2", "5326100000000014", "00", 4990),
-                    TestSite.Record("UID-3", "4580123456789012", "20", 2000) });
-
+                    TestSite.Record("UID-3", "4580123456789012", "20", 2000) };
+                // A tran file is sent only by the terminal that JENR names: none before a first session.
+                File.WriteAllLines(site.Wd + "tran.txt", records);
                 StartBatchOut sbo;
+                Assert.Equal((int)TransReturnCode.TransExit, new TransEMVDLL(site.Wd).StartBatch(out sbo));
+                Assert.True(File.Exists(site.Wd + "tran.txt"));
+                Assert.Equal(0, site.HostLogCount("RECV 1000/1001"));
+
+                File.Delete(site.Wd + "tran.txt");
+                Assert.Equal(0, new TransEMVDLL(site.Wd).StartBatch(out sbo));
+                Assert.Equal(0, sbo.NumberOfRec);
+                Assert.Contains("אין עסקאות", sbo.TransactionsReport);
+
+                File.WriteAllLines(site.Wd + "tran.txt", records);
                 Assert.Equal(0, new TransEMVDLL(site.Wd).StartBatch(out sbo));
                 Assert.Equal(1, sbo.ReceiptNo);
                 Assert.Equal(3, sbo.NumberOfRec);
@@ -52,10 +63,7 @@ namespace TransEMV.Tests
                 Assert.Equal(5, new ParammClalim().GetParammClalim(ref err, site.Wd).Version);
                 Assert.False(File.Exists(site.Wd + "tran.txt"));
                 Assert.Single(Directory.GetFiles(site.Wd, "tran_*.bak"));
-
-                Assert.Equal(0, new TransEMVDLL(site.Wd).StartBatch(out sbo));
-                Assert.Equal(0, sbo.NumberOfRec);
-                Assert.Contains("458012******9012 זיכוי 20.00", sbo.TransactionsReport);
+                // The parameters came once, in the first session.
                 Assert.Equal(1, site.HostLogCount("SEND 1000/1003"));
                 Assert.Equal(1, site.HostLogCount("RECV 1400/1403"));
                 Assert.Equal(2, site.HostLogCount("RECV 1500/1501"));
@@ -67,6 +75,7 @@ namespace TransEMV.Tests
         {
             using (TestSite site = new TestSite(set: s => s.BackUpTran = 1))
             {
+                TestSite.FirstSessionHeld(site.Wd, 1234567001);
                 string newest = null;
                 foreach (string uid in new[] { "UID-1", "UID-2" })
                 {

@@ -27,6 +27,9 @@ namespace TransEMV.Tests
                 site.Terminal(t3, 3333333001);
                 Directory.CreateDirectory(root);
                 File.WriteAllLines(root + "TranPtr", new[] { site.Wd, t3, t2 });
+                TestSite.FirstSessionHeld(site.Wd, 1111111001);
+                TestSite.FirstSessionHeld(t2, 2222222001);
+                TestSite.FirstSessionHeld(t3, 3333333001);
                 File.WriteAllLines(site.Wd + "tran.txt", new[] { TestSite.Record("UID-1", "4580123456789012", "00", 100) });
                 File.WriteAllLines(t2 + "tran.txt", new[] { TestSite.Record("UID-2", "4580123456789012", "00", 200), TestSite.Record("UID-3", "4580123456789012", "20", 50) });
                 File.WriteAllLines(t3 + "tran.txt", new[] { "bm90IGEgcmVjb3Jk" });
@@ -65,7 +68,8 @@ namespace TransEMV.Tests
             using (TestSite site = new TestSite())
             {
                 Assert.Equal(0, new TransEMVDLL(site.Wd).StartBatch());
-                byte[] data = File.ReadAllBytes(site.Wd + "DATA.txt"), jenr = File.ReadAllBytes(site.Wd + "JENR.txt");
+                byte[] data = File.ReadAllBytes(site.Wd + "DATA.txt"), jenr = File.ReadAllBytes(site.Wd + "JENR.txt"),
+                    report = File.ReadAllBytes(site.Wd + "Report1234567001.txt");
                 File.WriteAllText(site.Wd + "TransLock.txt", "held");
 
                 StartBatchOut sbo;
@@ -73,9 +77,13 @@ namespace TransEMV.Tests
                     + ";" + TestSite.Record("UID-2", "4580123456789012", "00", 800), out sbo));
                 Assert.Equal(2, sbo.NumberOfRec);
                 Assert.Equal(1500, sbo.TotalCreditTransSum);
+                // The report is the session just sent; the main run's report file stays as it was.
+                Assert.Contains("מספר סשן 1", sbo.TransactionsReport);
+                Assert.Contains("458012******9012 חיוב 8.00", sbo.TransactionsReport);
                 Assert.Equal(1, site.HostLogCount("RECV 1400/1403"));
                 Assert.Equal(data, File.ReadAllBytes(site.Wd + "DATA.txt"));
                 Assert.Equal(jenr, File.ReadAllBytes(site.Wd + "JENR.txt"));
+                Assert.Equal(report, File.ReadAllBytes(site.Wd + "Report1234567001.txt"));
                 Assert.True(File.Exists(site.Wd + "TransLock.txt"));
             }
         }

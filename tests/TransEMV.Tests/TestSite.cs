@@ -47,6 +47,14 @@ namespace TransEMV.Tests
             return s;
         }
 
+        /// <summary>JENR.txt of wd naming the retailer, as a first session leaves it: a tran file is sent only
+        /// when JENR names START's retailer.</summary>
+        public static void FirstSessionHeld(string wd, long retailer)
+        {
+            string err;
+            new BLL.JENR().WriteChangesToJENRInfo(new JENRInfo { Retailer = retailer }, out err, wd);
+        }
+
         /// <summary>A transaction record as a tran file line: base64 of the fixed-width text.</summary>
         public static string Record(string uid, string pan, string tranType, long amount)
         {

@@ -128,6 +128,7 @@ namespace TransEMV.Tests
 
                 // Another retailer, so that only START's ThumbPrint finds the certificate.
                 site.Terminal(site.Wd, 7654321001, s => { s.ConnectByType = ConnectType.SSL; s.ThumbPrint = certs.ClientThumbprint; });
+                TestSite.FirstSessionHeld(site.Wd, 7654321001);
                 File.WriteAllLines(site.Wd + "tran.txt", new[] { TestSite.Record("UID-1", "4580123456789012", "00", 12500) });
                 StartBatchOut sbo;
                 Assert.Equal(0, new TransEMVDLL(site.Wd).StartBatch(out sbo));

@@ -76,7 +76,7 @@ namespace TransEMV.Tests
                 Assert.Equal(3, reason);
                 Assert.Contains("מסוף: 1234567001", watch.Texts);
                 Assert.Contains("מתקבל מסר - 2000", watch.Texts);
-                Assert.Contains(watch.Texts, t => t.StartsWith("כרטיס חסום(3)"));
+                Assert.Contains(watch.Texts, t => t.StartsWith("קוד שגיאה : '000001', קוד סיבה : '3'"));
                 Assert.Empty(Application.OpenForms.OfType<TransEMVForm>());
             }
         }
@@ -102,6 +102,7 @@ namespace TransEMV.Tests
             using (TestSite site = new TestSite(set: s => s.PrintOnScreen = true))
             using (WindowWatch watch = new WindowWatch(typeof(TransReportForm)))
             {
+                TestSite.FirstSessionHeld(site.Wd, 1234567001);
                 File.WriteAllLines(site.Wd + "tran.txt", new[] { TestSite.Record("UID-1", "4580123456789012", "00", 12500) });
                 Assert.Equal(0, new TransEMVDLL(site.Wd).StartBatch());
                 Stopwatch wait = Stopwatch.StartNew();
@@ -126,6 +127,7 @@ namespace TransEMV.Tests
                 site.Terminal(t2, 2222222001);
                 Directory.CreateDirectory(root);
                 File.WriteAllLines(root + "TranPtr", new[] { site.Wd, t2 });
+                TestSite.FirstSessionHeld(site.Wd, 1234567001);
                 File.WriteAllLines(site.Wd + "tran.txt", new[] { TestSite.Record("UID-1", "4580123456789012", "00", 12500) });
                 Assert.Equal(0, new TransEMVDLL(root).StartBatch());
                 Stopwatch wait = Stopwatch.StartNew();
