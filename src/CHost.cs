@@ -483,9 +483,7 @@ namespace TransEMV
                 return true;
             }
 
-            if (isAddressName)
-                return false;
-            return (sslPolicyErrors & ~SslPolicyErrors.RemoteCertificateNameMismatch) == SslPolicyErrors.None;
+            return false;
         }
     }
 }

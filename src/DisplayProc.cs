@@ -114,11 +114,12 @@ namespace TransEMV
         {
             if (!m_isDisplayWin)
                 return;
-            // Waits with no time limit for the form's Load handler.
-            while (!m_transEMVForm.isLoad)
+            // Waits up to 2 seconds for ShowDialog to create the form and its Load handler to run.
+            DateTime t = DateTime.Now;
+            while ((m_transEMVForm == null || !m_transEMVForm.isLoad) & t.AddSeconds(2) > DateTime.Now)
                 Thread.Sleep(100);
 
-            if (m_isDisplayWin)
+            if (m_isDisplayWin && m_transEMVForm != null && m_transEMVForm.isLoad)
                 m_transEMVForm.StartTimer();
         }
 

@@ -39,7 +39,7 @@ public class ConfigApp
 
             try
             {
-                ReceiveRetries = Convert.ToInt32(ConfigurationManager.AppSettings["ReceiveRetries"]);
+                ReceiveRetries = Convert.ToInt32(ConfigurationManager.AppSettings["ReceiveRetries"] ?? "1");
             }
             catch { ReceiveRetries = 1; }
 

@@ -97,10 +97,11 @@ namespace TransEMV
                 terminalData = new Terminal((sTrRootPath != "" ? sTrRootPath : Cnf.WorkingDirectory), null);
                 string s1, s2;
 
-                // On install failure the reason goes to InfoText and the log, and no new process
-                // object is created here.
+                // On install failure the reason goes to InfoText and the log, and the process
+                // object of an earlier call is dropped, so the caller returns 200.
                 if (!terminalData.InstallTerminal(null, out s1, out s2, true))
                 {
+                    transProcess = null;
                     m_InfoText = s1;
                     Utils.Utils.FileWriteToLog(LogFile, m_InfoText);
                     return;

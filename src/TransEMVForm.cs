@@ -98,8 +98,8 @@ namespace TransEMV
                     if (isClosed)
                         return;
 
-                    // Line numbers are 0 for the terminal, 1 for the process message (which also
-                    // hides code and block), 11 for the code, 12 for the block and 2 for the final
+                    // Line numbers are 0 for the terminal, 1 for the process message (which with bClear
+                    // also hides code and block), 11 for the code, 12 for the block and 2 for the final
                     // message; any other number changes nothing.
                     switch (LineNum)
                     {
@@ -136,14 +136,14 @@ namespace TransEMV
                                         DisplayMsgBlock.Text = "";
                                         this.Refresh();
                                     }));
-
-                                    DisplayProccessMsg.BeginInvoke(new MethodInvoker(() =>
-                                    {
-                                        DisplayProccessMsg.Visible = true;
-                                        DisplayProccessMsg.Text = Msg;
-                                        this.Refresh();
-                                    }));
                                 }
+
+                                DisplayProccessMsg.BeginInvoke(new MethodInvoker(() =>
+                                {
+                                    DisplayProccessMsg.Visible = true;
+                                    DisplayProccessMsg.Text = Msg;
+                                    this.Refresh();
+                                }));
                             }
                             break;
                         case 11:
@@ -244,8 +244,10 @@ namespace TransEMV
             lock (this)
             {
                 // Set on every close, including by timer or CloseForm; SetDisplayProccessMsg and
-                // isClosedByUser read it.
+                // isClosedByUser read it. The auto-close timer ends with the form.
                 isClosed = true;
+                if (m_tim != null)
+                    m_tim.Dispose();
             }
         }
     }

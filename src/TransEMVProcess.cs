@@ -1272,7 +1272,8 @@ namespace TransEMV
                     List<string> ListOldTranFile = null;
                     // Writes the statistics and returns the backup files that fell outside the
                     // BackUpTran retention. Those files are wiped below.
-                    bool bRes = statisXml.WriteToStatisInfo(statisInfo, terminalData.Start.BackUpTran, m_bDuplicateRun, ref ListOldTranFile, ref outParm.Result.TotalXml);
+                    StartBatchOut result = outParm != null ? outParm.Result : new StartBatchOut();
+                    bool bRes = statisXml.WriteToStatisInfo(statisInfo, terminalData.Start.BackUpTran, m_bDuplicateRun, ref ListOldTranFile, ref result.TotalXml);
 
                     if (!bRes)
                     {
@@ -1307,7 +1308,8 @@ namespace TransEMV
                 {// Backup flag = 0
                     // With backups off, the statistics XML is only returned to the caller and not
                     // stored.
-                    outParm.Result.TotalXml = statisXml.GetStatisObjXML(statisInfo);
+                    if (outParm != null)
+                        outParm.Result.TotalXml = statisXml.GetStatisObjXML(statisInfo);
                     if (!m_bRunByWebService && !this.m_bSendTranFlag)
                     {
                         try
@@ -1942,6 +1944,8 @@ namespace TransEMV
                             TnegNegFile.WriteRecord(negInfo);
                             negInfo = headerNegFile1.ReadNextRecord();
                         }
+                        else if (negInfo2 != null)
+                            negInfo2 = negNegFile.ReadNextRecord();
 
                     } while (negInfo != null || negInfo2 != null || negInfo3 !=null);
                 }
@@ -2127,7 +2131,7 @@ namespace TransEMV
                 DownloadReqMsg_1801 dlReq_1801 = new DownloadReqMsg_1801(MsgID, terminalData.Start);
                 retCode = retCode = StartMsgRequest("עדכון גירסה", dlReq_1801, terminalData, ref MsgID, retMsg);
 
-                if (retCode == TransReturnCode.TransOK && retMsg != null)
+                if (retCode == TransReturnCode.TransOK && retMsg.Result != null)
                 {
                     BLL.Download_1802 dl_1802 = new BLL.Download_1802();
                     Model.DownloadInfo_1802 dl_1802_resp = dl_1802.GetObject(retMsg.Result.Data, false);
@@ -2224,6 +2228,7 @@ namespace TransEMV
                                     catch (Exception e)
                                     {
                                         Utils.Utils.FileWriteToLog(m_LogInfo, "Rename '" + dlRecFileName + "' file failed - " + e.Message, false);
+                                        return TransReturnCode.TransExit;
                                     }
                                     if (!terminalData.DNDfile.WriteToDownloadFileInfo(sin.File_Name, sin.File_version, long.Parse(sin.File_len), sin.manuf_id, sin.model, sin.FVV, sin.fvv_type, ref error))
                                     {
@@ -2253,7 +2258,9 @@ namespace TransEMV
             }
             finally
             {
-                // The writer reference is cleared on every exit.
+                // The writer is closed and its reference cleared on every exit.
+                if (terminalData.curDownloadBW != null)
+                    terminalData.curDownloadBW.Close();
                 terminalData.curDownloadBW = null;
             }
         }
@@ -2474,9 +2481,9 @@ namespace TransEMV
         private TransReturnCode BatchByTerminal(Terminal terminalData, ref int MsgID, string sTransactions, OptionalOut<StartBatchOut> outParm = null)
         {            
             TransReturnCode retCode = TransReturnCode.TransOK;
-            m_DisplayForm.DisplayMsg("מסוף: " + terminalData.Start.RetailerNumber_s, FontStyle.Regular, true);
             if (terminalData.Start == null)
                 throw new ExceptionUIMessage("Problem with 'START' data", "שגיאה בקובץ START");
+            m_DisplayForm.DisplayMsg("מסוף: " + terminalData.Start.RetailerNumber_s, FontStyle.Regular, true);
             if (terminalData.Jenr == null)
                 throw new ExceptionUIMessage("Problem with 'JENR' data", "שגיאה בקובץ JENR");
             if (terminalData.Data == null)
@@ -2857,9 +2864,9 @@ namespace TransEMV
                                 m_DisplayForm.DisplayMsg("נא להמתין ...", FontStyle.BoldItalic, true);
                                 DateTime lastTransDate = terminalData.Data.LastTransmitBlock;
 
-                                retCode = UpdateDATAFinishTransac(terminalData, DataFinishTransac.SendNeg);
-                                if (retCode != TransReturnCode.TransOK)
-                                    return retCode;
+                                negRetCode = UpdateDATAFinishTransac(terminalData, DataFinishTransac.SendNeg);
+                                if (negRetCode != TransReturnCode.TransOK)
+                                    return negRetCode;
 
 
                                 if (NEG_TXT)

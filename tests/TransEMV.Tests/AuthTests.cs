@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using Xunit;
 
@@ -30,6 +31,11 @@ namespace TransEMV.Tests
                 Assert.StartsWith("UID-A".PadRight(23) + "000", reply);
                 Assert.EndsWith("000000007700", reply);
                 Assert.Equal("", dll.InfoText);
+
+                // START gone: the same object refuses with 200, and runs no request on the earlier call's settings.
+                File.Delete(site.Wd + "START.txt");
+                Assert.Equal(200, dll.AuthReq(Encoding.ASCII.GetBytes(TestSite.Record("UID-C", "4580123456789012", "00", 7700)), out outData, out reason, out field));
+                Assert.Equal(2, site.HostLogCount("RECV 2000/2000"));
             }
         }
 

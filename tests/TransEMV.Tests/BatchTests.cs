@@ -105,6 +105,15 @@ namespace TransEMV.Tests
                 Assert.Equal(2, sbo.NumberOfRec);
                 Assert.Equal(300, sbo.TotalCreditTransSum);
                 Assert.Equal(50, sbo.TotalDebitTransSum);
+
+                // TransEMVProcess's own callers may leave the output out: the records are sent all the same.
+                Terminal terminal = new Terminal(site.Wd, null);
+                string errTrace, resumeErr;
+                Assert.True(terminal.InstallTerminal(null, out errTrace, out resumeErr, true));
+                TransEMVProcess process = new TransEMVProcess(new DisplayProc(0), new TranPTR(site.Wd), site.Wd, "",
+                    new Utils.LogInfo(site.Wd + "process.log", true), new ConfigApp());
+                Assert.Equal(TransReturnCode.TransOK, process.StartBatch(terminal, null, TestSite.Record("UID-3", "4580123456789012", "00", 700), true));
+                Assert.Equal(2, site.HostLogCount("RECV 1400/1403"));
             }
         }
     }

@@ -34,6 +34,12 @@ namespace TransEMV.Tests
                 Assert.Equal(2, site.HostLogCount("SEND 1700/1702"));
                 Assert.Equal(3, site.HostLogCount("SEND 1700/1703"));
                 Assert.Equal(2, site.HostLogCount("SEND 1700/1704"));
+
+                // A new Config.xml that can't be written (a folder stands in its place): the batch fails.
+                site.HostFile("pinpad/Config.xml", "<Config><Timeout>45</Timeout></Config>");
+                File.Delete(site.Wd + "Config.xml");
+                Directory.CreateDirectory(site.Wd + "Config.xml");
+                Assert.Equal((int)TransReturnCode.TransExit, new TransEMVDLL(site.Wd).StartBatch());
             }
         }
 
@@ -66,6 +72,13 @@ namespace TransEMV.Tests
                 Assert.Equal(0, new TransEMVDLL(site.Wd, dl).StartBatch());
                 Assert.Equal(6, site.HostLogCount("SEND 1800/1804"));
                 Assert.Equal(1, site.HostLogCount("SEND 1800/1804 seq 3"));
+
+                // A new version that can't replace the installed file (a folder stands in its place) is not recorded.
+                site.HostFile("download/note.txt", "version 3");
+                File.Delete(dl + "note.txt");
+                Directory.CreateDirectory(dl + "note.txt");
+                Assert.Equal((int)TransReturnCode.TransExit, new TransEMVDLL(site.Wd, dl).StartBatch());
+                Assert.Equal(list, File.ReadAllText(site.Wd + "download.xml"));
             }
         }
 

@@ -11,13 +11,13 @@ namespace TransEMV.Tests
 {
     /// <summary>
     /// Certificates made for the run with openssl: a test CA, the stand-in's server certificate, the terminal's
-    /// client certificate (issued to the retailer number's first seven digits) and an untrusted server
-    /// certificate. The CA and the client certificate go into this machine's Mono stores and leave with Dispose.
+    /// client certificate (issued to the retailer number's first seven digits), an untrusted server
+    /// certificate and a trusted one issued to another host name. The CA and the client certificate go into this machine's Mono stores and leave with Dispose.
     /// </summary>
     public sealed class TlsCertificates : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "transemv-tls-" + Guid.NewGuid().ToString("N")) + "/";
-        public readonly X509Certificate2 Server, Untrusted;
+        public readonly X509Certificate2 Server, Untrusted, OtherName;
         readonly X509Certificate2 ca, client;
         public string ClientThumbprint { get { return client.Thumbprint; } }
         readonly string hashedCa;
@@ -54,7 +54,9 @@ namespace TransEMV.Tests
             Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout " + Dir + "ca.key -out " + Dir + "ca.crt -days 2 -subj /CN=TransEMV-Test-CA");
             Issue("server", "/CN=127.0.0.1", "subjectAltName=IP:127.0.0.1");
             Issue("client", "/CN=1234567", "extendedKeyUsage=clientAuth");
+            Issue("othername", "/CN=other.example", "subjectAltName=DNS:other.example");
             Server = Pfx("server");
+            OtherName = Pfx("othername");
             client = Pfx("client");
             Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout " + Dir + "untrusted.key -out " + Dir + "untrusted.crt -days 2 -subj /CN=127.0.0.1");
             Untrusted = Pfx("untrusted");
@@ -140,13 +142,15 @@ namespace TransEMV.Tests
         [Fact]
         public void NoClientCertificateOrAnUntrustedServerIsAnSslFailure()
         {
-            using (TestSite site = new TestSite(set: s => s.ConnectByType = ConnectType.SSL, serverCert: certs.Untrusted))
-            {
-                TransEMVDLL dll;
-                int reason;
-                Assert.Equal((int)TransReturnCode.TransCommFail, Auth(site, out dll, out reason));
-                Assert.Contains("Certificate Authentication Failed", dll.InfoText);
-            }
+            // Untrusted, or trusted but issued to another name than the address START gives.
+            foreach (X509Certificate2 serverCert in new[] { certs.Untrusted, certs.OtherName })
+                using (TestSite site = new TestSite(set: s => s.ConnectByType = ConnectType.SSL, serverCert: serverCert))
+                {
+                    TransEMVDLL dll;
+                    int reason;
+                    Assert.Equal((int)TransReturnCode.TransCommFail, Auth(site, out dll, out reason));
+                    Assert.Contains("Certificate Authentication Failed", dll.InfoText);
+                }
             using (TestSite site = new TestSite(set: s => s.ConnectByType = ConnectType.SSL, serverCert: certs.Server))
             {
                 certs.RemoveClientCertificate();
