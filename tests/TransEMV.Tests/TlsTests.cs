@@ -12,7 +12,8 @@ namespace TransEMV.Tests
     /// <summary>
     /// Certificates made for the run with openssl: a test CA, the stand-in's server certificate, the terminal's
     /// client certificate (issued to the retailer number's first seven digits), an untrusted server
-    /// certificate and a trusted one issued to another host name. The CA and the client certificate go into this machine's Mono stores and leave with Dispose.
+    /// certificate and a trusted one issued to another host name. The CA and the client certificate go into
+    /// this machine's Mono stores and leave with Dispose.
     /// </summary>
     public sealed class TlsCertificates : IDisposable
     {
