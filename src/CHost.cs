@@ -318,9 +318,9 @@ namespace TransEMV
                                     bodyOffset = totalReceived;
 
                                     byte[] Copy = new byte[allPacketBytes];
-                                    Array.Copy((Array)buf, (Array)Copy, buf.Length);
+                                    Array.Copy(buf, Copy, buf.Length);
                                     buf = new byte[allPacketBytes];
-                                    Array.Copy((Array)Copy, (Array)buf, Copy.Length);
+                                    Array.Copy(Copy, buf, Copy.Length);
 
                                     hasToGetMoreData = true;
                                 }
@@ -414,7 +414,7 @@ namespace TransEMV
                 store.Open(OpenFlags.OpenExistingOnly);
                 for (int i = 0; i < store.Certificates.Count; i++)
                 {
-                    if (store.Certificates[i].Thumbprint.ToString().ToUpper().Equals(m_Thumb.ToUpper()) && this.ExistsThumb)
+                    if (store.Certificates[i].Thumbprint.ToUpper().Equals(m_Thumb.ToUpper()) && this.ExistsThumb)
                     {
                         cert = store.Certificates[i];
                     }
@@ -430,7 +430,7 @@ namespace TransEMV
                     store.Open(OpenFlags.OpenExistingOnly);
                     for (int i = 0; i < store.Certificates.Count; i++)
                     {
-                        if (store.Certificates[i].Thumbprint.ToString().ToUpper().Equals(m_Thumb.ToUpper()) && this.ExistsThumb)
+                        if (store.Certificates[i].Thumbprint.ToUpper().Equals(m_Thumb.ToUpper()) && this.ExistsThumb)
                         {
                             cert = store.Certificates[i];
                         }

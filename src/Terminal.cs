@@ -85,10 +85,10 @@ namespace TransEMV
 
             if (parentTerminal != null)
             {
-                if ((object)parentTerminal.Start != null)
+                if (parentTerminal.Start != null)
                     SetParentStartData(parentTerminal.Start);
 
-                if ((object)parentTerminal.data != null)
+                if (parentTerminal.data != null)
                     data.LastTransmitBlock = parentTerminal.data.LastTransmitBlock;
             }
             InitPPHashData();

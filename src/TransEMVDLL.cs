@@ -241,7 +241,7 @@ namespace TransEMV
             {
                 Utils.Utils.FileWriteToLog(LogFile, "AuthReq Error:" + ex.Message);
                 // 200 is returned for any exception, not only for parameter errors.
-                return (Int32)200;
+                return 200;
             }
         }
 
@@ -289,7 +289,7 @@ namespace TransEMV
             catch (Exception ex)
             {
                 Utils.Utils.FileWriteToLog(LogFile, "StartBatch Error:" + ex.Message);
-                return (Int32)200;
+                return 200;
             }
         }
 

@@ -2086,7 +2086,7 @@ namespace TransEMV
         private TransReturnCode PINPADParamsReq(ref int MsgID, Terminal terminalData)
         {
             m_DisplayForm.DisplayMsg("פרמטרים ל PINPAD", FontStyle.Italic, true);
-            TransReturnCode retCode = TransReturnCode.TransOK; ;
+            TransReturnCode retCode = TransReturnCode.TransOK;
             PinPadParamsReqMsg req = null;
             try
             {
@@ -2129,7 +2129,7 @@ namespace TransEMV
                 m_DisplayForm.DisplayMsg("עדכון גירסה", FontStyle.Italic, true);
                 MsgID++;
                 DownloadReqMsg_1801 dlReq_1801 = new DownloadReqMsg_1801(MsgID, terminalData.Start);
-                retCode = retCode = StartMsgRequest("עדכון גירסה", dlReq_1801, terminalData, ref MsgID, retMsg);
+                retCode = StartMsgRequest("עדכון גירסה", dlReq_1801, terminalData, ref MsgID, retMsg);
 
                 if (retCode == TransReturnCode.TransOK && retMsg.Result != null)
                 {
@@ -2301,7 +2301,7 @@ namespace TransEMV
                             if (fld.FieldType == typeof(System.DateTime))
                                 terminalData.SetJenrByField(fld.Name, System.DateTime.MinValue);
                             else if (fld.FieldType == typeof(int))
-                                terminalData.SetJenrByField(fld.Name, (int)0);
+                                terminalData.SetJenrByField(fld.Name, 0);
                         }
                         isCounterFile = true;
                     }
