@@ -280,7 +280,7 @@ namespace TransEMV
                         catch (IOException x)
                         {
                             var inner = x.InnerException as SocketException;
-                            if (inner != null && inner.ErrorCode == 10060) //A connection attempt failed because the connected party did not properly respond after a period of time, or established connection failed because connected host has failed to respond
+                            if (inner != null && inner.ErrorCode == (int)SocketError.TimedOut) //A connection attempt failed because the connected party did not properly respond after a period of time, or established connection failed because connected host has failed to respond
                             {
                                 //Do not throw
                             }

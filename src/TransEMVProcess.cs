@@ -1743,7 +1743,7 @@ namespace TransEMV
                 // Every record takes HASH_LEN + 1 bytes, so the file size gives the record count.
                 // Example: with HASH_LEN 20, a 21000-byte file holds 1000 records, and that must
                 // equal num_of_neg_records.
-                if (paramClalim.num_of_neg_records != (fl / (NegHashInfo.HASH_LEN + 1)))
+                if (paramClalim.num_of_neg_records != (fl / NegHashInfo.GetLength()))
                 {
                     Utils.Utils.FileWriteToLog(m_LogInfo, "Error ***  number of cards in received  neg file, different then terminal settings(num_of_neg_records)", false);
                     EditResumeFailed(infoErr);
@@ -2759,9 +2759,9 @@ namespace TransEMV
                             {
                                 DialogResult sb = AutoClosingMessageBox.Show(null, s + ", האם ברצונך להמשיך?", "תקשורת שב\"א", terminalData.Start.MsgBxTimeOut, msgBtn, MessageBoxIcon.Error, MessageBoxDefaultButton.Button2);
 
-                                // A result of 0 comes from the box closing on its own, and it is
+                                // A result of None comes from the box closing on its own, and it is
                                 // treated like Yes.
-                                if (sb == DialogResult.Yes || (int)sb == 0)
+                                if (sb == DialogResult.Yes || sb == DialogResult.None)
                                     bProcessLock = true;
                                 if (!bProcessLock)
                                 {
