@@ -17,10 +17,10 @@ namespace TransEMV
         private IList<string> DirectoriesList;
         public int ind = 0;
         private string TransPTRFullPath;
-        private long m_RavSapakReatailer = 0;
+        private long m_RavSapakRetailer = 0;
 
         public const string TransPTRFileName = "TranPtr";
-        public long RavSapakRetailer { get => m_RavSapakReatailer; set => m_RavSapakReatailer = value; }
+        public long RavSapakRetailer { get => m_RavSapakRetailer; set => m_RavSapakRetailer = value; }
 
         public long Length
         {

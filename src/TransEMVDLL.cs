@@ -95,14 +95,14 @@ namespace TransEMV
                 // A new Terminal is built on every call, so settings are read from disk again for
                 // each request.
                 terminalData = new Terminal((sTrRootPath != "" ? sTrRootPath : Cnf.WorkingDirectory), null);
-                string s1, s2;
+                string errTrace, resumeErr;
 
                 // On install failure the reason goes to InfoText and the log, and the process
                 // object of an earlier call is dropped, so the caller returns 200.
-                if (!terminalData.InstallTerminal(null, out s1, out s2, true))
+                if (!terminalData.InstallTerminal(null, out errTrace, out resumeErr, true))
                 {
                     transProcess = null;
-                    m_InfoText = s1;
+                    m_InfoText = errTrace;
                     Utils.Utils.FileWriteToLog(LogFile, m_InfoText);
                     return;
                 }

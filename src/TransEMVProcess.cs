@@ -1634,16 +1634,16 @@ namespace TransEMV
                 throw new Exception("Problem With 'ParammClalim' data");
 
             string infoErr = "תקלה בקבלת קובץ חסומים, דור <NG>".Replace("<NG>", m_CurHostBlackListGen.ToString());
-            string worklete = "";
+            string newNegFileName = "";
             if (is1604)
-                worklete = headerFileName1604;
+                newNegFileName = headerFileName1604;
             else if (is1602 || is1603)
             {
                 Utils.Utils.FileWriteToLog(m_LogInfo, "NegHashProcess", false);
-                HashNegFile headerNegFile1 = null;
-                HashNegFile negNegFile = null;
-                HashNegFile negNegFile2 = null;
-                HashNegFile TnegNegFile = null;
+                HashNegFile curNegFile = null;
+                HashNegFile removeNegFile = null;
+                HashNegFile addNegFile = null;
+                HashNegFile tnegFile = null;
 
                 try
                 {
@@ -1653,11 +1653,11 @@ namespace TransEMV
                     // removals and additions are applied to.
                     is1604 = System.IO.File.Exists(curHeaderFileNeg);
                     if (is1604)
-                        headerNegFile1 = new HashNegFile(curHeaderFileNeg);
+                        curNegFile = new HashNegFile(curHeaderFileNeg);
                     if (is1602)
-                        negNegFile = new HashNegFile(headerFileName1602);
+                        removeNegFile = new HashNegFile(headerFileName1602);
                     if (is1603)
-                        negNegFile2 = new HashNegFile(headerFileName1603);
+                        addNegFile = new HashNegFile(headerFileName1603);
                     try
                     {
                         System.IO.File.Delete(bakHeaderFileNeg);
@@ -1667,44 +1667,44 @@ namespace TransEMV
                         EditResumeFailed("ארעה שגיאה במחיקת קובץ '<FN>'".Replace("<FN>", bakHeaderFileNeg));
                         throw e;
                     }
-                    TnegNegFile = new HashNegFile(bakHeaderFileNeg);
+                    tnegFile = new HashNegFile(bakHeaderFileNeg);
 
-                    TnegNegFile.OpenFile(true, FileAccess.Write);
+                    tnegFile.OpenFile(true, FileAccess.Write);
                     if (is1604)
-                        headerNegFile1.OpenFile(false, FileAccess.Read);
+                        curNegFile.OpenFile(false, FileAccess.Read);
                     if (is1602)
                     {
-                        negNegFile.OpenFile(false, FileAccess.Read);
-                        negNegFile.ReadRecords();
+                        removeNegFile.OpenFile(false, FileAccess.Read);
+                        removeNegFile.ReadRecords();
                     }
 
                     bool b;
                     if (is1602)
-                        Utils.Utils.FileWriteToLog(m_LogInfo, negNegFile.negRecs.Count.ToString(), false);
+                        Utils.Utils.FileWriteToLog(m_LogInfo, removeNegFile.negRecs.Count.ToString(), false);
                     do
                     {
-                        negInfo = headerNegFile1 != null ? headerNegFile1.ReadNextRecord() : null;
+                        negInfo = curNegFile != null ? curNegFile.ReadNextRecord() : null;
                         if (negInfo != null)
                         {
                             // Each card found in the 1602 removals is removed from that list and
                             // left out of the output. All other current records are copied.
-                            b = is1602 && negNegFile.FindNegCardAndRemove(negInfo.CardNumber);
+                            b = is1602 && removeNegFile.FindNegCardAndRemove(negInfo.CardNumber);
                             if (!b)
-                                TnegNegFile.WriteRecord(negInfo);
+                                tnegFile.WriteRecord(negInfo);
                         }
                     } while (negInfo != null);
                     if (is1602)
-                        Utils.Utils.FileWriteToLog(m_LogInfo, negNegFile.negRecs.Count.ToString(), false);
+                        Utils.Utils.FileWriteToLog(m_LogInfo, removeNegFile.negRecs.Count.ToString(), false);
                     // Additions are appended after the existing records, with no sorting or
                     // duplicate check.
                     if (is1603)
                     {
-                        negNegFile2.OpenFile(false, FileAccess.Read);
-                        negInfo2 = negNegFile2.ReadNextRecord();
+                        addNegFile.OpenFile(false, FileAccess.Read);
+                        negInfo2 = addNegFile.ReadNextRecord();
                         while (negInfo2 != null)
                         {
-                            TnegNegFile.WriteRecord(negInfo2);
-                            negInfo2 = negNegFile2.ReadNextRecord();
+                            tnegFile.WriteRecord(negInfo2);
+                            negInfo2 = addNegFile.ReadNextRecord();
                         }
                     }
                 }
@@ -1720,26 +1720,26 @@ namespace TransEMV
                 }
                 finally
                 {
-                    if (headerNegFile1 != null)
-                        headerNegFile1.CloseFile();
-                    if (negNegFile != null)
-                        negNegFile.CloseFile();
-                    if (negNegFile2 != null)
-                        negNegFile2.CloseFile();
-                    if (TnegNegFile != null)
-                        TnegNegFile.CloseFile();
+                    if (curNegFile != null)
+                        curNegFile.CloseFile();
+                    if (removeNegFile != null)
+                        removeNegFile.CloseFile();
+                    if (addNegFile != null)
+                        addNegFile.CloseFile();
+                    if (tnegFile != null)
+                        tnegFile.CloseFile();
                     if (error != "")
                     {
                         Utils.Utils.FileWriteToLog(m_LogInfo, "Create Neg File process Failed with Error: " + error, false);
                         EditResumeFailed(infoErr);
                     }
                 }
-                worklete = bakHeaderFileNeg;
+                newNegFileName = bakHeaderFileNeg;
             }
 
             try
             {
-                long fl = Utils.Utils.GetFileSize(worklete);
+                long fl = Utils.Utils.GetFileSize(newNegFileName);
                 // Every record takes HASH_LEN + 1 bytes, so the file size gives the record count.
                 // Example: with HASH_LEN 20, a 21000-byte file holds 1000 records, and that must
                 // equal num_of_neg_records.
@@ -1747,7 +1747,7 @@ namespace TransEMV
                 {
                     Utils.Utils.FileWriteToLog(m_LogInfo, "Error ***  number of cards in received  neg file, different then terminal settings(num_of_neg_records)", false);
                     EditResumeFailed(infoErr);
-                    EditResumeFailed("גודל הקובץ '<FN>' לא תקין".Replace("<FN>", worklete));
+                    EditResumeFailed("גודל הקובץ '<FN>' לא תקין".Replace("<FN>", newNegFileName));
                     return TransReturnCode.TransExit;
                 }
                 try
@@ -1766,13 +1766,13 @@ namespace TransEMV
                 }
                 try
                 {
-                    File.Move(worklete, curHeaderFileNeg);
+                    File.Move(newNegFileName, curHeaderFileNeg);
                 }
                 catch (Exception e)
                 {
                     Utils.Utils.FileWriteToLog(m_LogInfo, "Error ***  Rename new Neg File To NEG.bin failed, with Error: " + e.Message, false);
                     EditResumeFailed(infoErr);
-                    EditResumeFailed("שינוי השם לקובץ <FN> נכשלה".Replace("<FN>", worklete));
+                    EditResumeFailed("שינוי השם לקובץ <FN> נכשלה".Replace("<FN>", newNegFileName));
                     return TransReturnCode.TransExit;
                 }
             }
@@ -1862,15 +1862,15 @@ namespace TransEMV
                 return TransReturnCode.TransOK;
 
             string infoErr = "תקלה בקבלת קובץ חסומים, דור <NG>".Replace("<NG>", m_CurHostBlackListGen.ToString());
-            string worklete = "";
+            string newNegFileName = "";
             if (is1604)
-                worklete = headerFileName1604;
+                newNegFileName = headerFileName1604;
             else if (is1602 || is1603)
             {
-                NegFile headerNegFile1 = null;
-                NegFile negNegFile = null;
-                NegFile negNegFile2 = null;
-                NegFile TnegNegFile = null;
+                NegFile curNegFile = null;
+                NegFile removeNegFile = null;
+                NegFile addNegFile = null;
+                NegFile tnegFile = null;
                 try
                 {
                     NegInfo negInfo = null;
@@ -1878,30 +1878,30 @@ namespace TransEMV
                     NegInfo negInfo3 = null;
                     is1604 = System.IO.File.Exists(curHeaderFileNeg);
                     if (is1604)
-                        headerNegFile1 = new NegFile(curHeaderFileNeg);
+                        curNegFile = new NegFile(curHeaderFileNeg);
                     if (is1602)
-                        negNegFile = new NegFile(headerFileName1602);
+                        removeNegFile = new NegFile(headerFileName1602);
                     if (is1603)
-                        negNegFile2 = new NegFile(headerFileName1603);
+                        addNegFile = new NegFile(headerFileName1603);
                     
                     System.IO.File.Delete(bakHeaderFileNeg);
-                    TnegNegFile = new NegFile(bakHeaderFileNeg);
+                    tnegFile = new NegFile(bakHeaderFileNeg);
 
-                    TnegNegFile.OpenFile(true, FileAccess.Write);
+                    tnegFile.OpenFile(true, FileAccess.Write);
                     if (is1604)
                     {
-                        headerNegFile1.OpenFile(false, FileAccess.Read);
-                        negInfo = headerNegFile1.ReadNextRecord();
+                        curNegFile.OpenFile(false, FileAccess.Read);
+                        negInfo = curNegFile.ReadNextRecord();
                     }
                     if (is1602)
                     {
-                        negNegFile.OpenFile(false, FileAccess.Read);
-                        negInfo2 = negNegFile.ReadNextRecord();
+                        removeNegFile.OpenFile(false, FileAccess.Read);
+                        negInfo2 = removeNegFile.ReadNextRecord();
                     }
                     if (is1603)
                     {
-                        negNegFile2.OpenFile(false, FileAccess.Read);
-                        negInfo3 = negNegFile2.ReadNextRecord();
+                        addNegFile.OpenFile(false, FileAccess.Read);
+                        negInfo3 = addNegFile.ReadNextRecord();
                     }
 
                     
@@ -1917,8 +1917,8 @@ namespace TransEMV
                             {
                                 if (negInfo == null || negInfo.CardNumber.CompareTo(negInfo3.CardNumber) >= 0)
                                 {
-                                    TnegNegFile.WriteRecord(negInfo3);
-                                    negInfo3 = negNegFile2.ReadNextRecord();
+                                    tnegFile.WriteRecord(negInfo3);
+                                    negInfo3 = addNegFile.ReadNextRecord();
                                 }
                             } while (negInfo3 != null
                                 && (negInfo == null || negInfo.CardNumber.CompareTo(negInfo3.CardNumber) >= 0));
@@ -1927,25 +1927,25 @@ namespace TransEMV
                         {
                             if (negInfo.CardNumber.CompareTo(negInfo2.CardNumber) == 0)
                             {//Equal
-                                negInfo = headerNegFile1.ReadNextRecord();
-                                negInfo2 = negNegFile.ReadNextRecord();
+                                negInfo = curNegFile.ReadNextRecord();
+                                negInfo2 = removeNegFile.ReadNextRecord();
                             }
                             else if (negInfo.CardNumber.CompareTo(negInfo2.CardNumber) < 0)
                             { // i1 < i2
-                                TnegNegFile.WriteRecord(negInfo);
-                                negInfo = headerNegFile1.ReadNextRecord();
+                                tnegFile.WriteRecord(negInfo);
+                                negInfo = curNegFile.ReadNextRecord();
                             }
                             else if (negInfo.CardNumber.CompareTo(negInfo2.CardNumber) > 0)
-                                negInfo2 = negNegFile.ReadNextRecord();
+                                negInfo2 = removeNegFile.ReadNextRecord();
 
                         }
                         else if (negInfo != null)
                         {
-                            TnegNegFile.WriteRecord(negInfo);
-                            negInfo = headerNegFile1.ReadNextRecord();
+                            tnegFile.WriteRecord(negInfo);
+                            negInfo = curNegFile.ReadNextRecord();
                         }
                         else if (negInfo2 != null)
-                            negInfo2 = negNegFile.ReadNextRecord();
+                            negInfo2 = removeNegFile.ReadNextRecord();
 
                     } while (negInfo != null || negInfo2 != null || negInfo3 !=null);
                 }
@@ -1961,33 +1961,33 @@ namespace TransEMV
                 }
                 finally
                 {
-                    if (headerNegFile1 != null)
-                        headerNegFile1.CloseFile();
-                    if (negNegFile != null)
-                        negNegFile.CloseFile();
-                    if (negNegFile2 != null)
-                        negNegFile2.CloseFile();
-                    if (TnegNegFile != null)
-                        TnegNegFile.CloseFile();
+                    if (curNegFile != null)
+                        curNegFile.CloseFile();
+                    if (removeNegFile != null)
+                        removeNegFile.CloseFile();
+                    if (addNegFile != null)
+                        addNegFile.CloseFile();
+                    if (tnegFile != null)
+                        tnegFile.CloseFile();
                     if (error != "")
                     {
                         Utils.Utils.FileWriteToLog(m_LogInfo, "Create Neg File process Failed with Error: " + error, false);
                         EditResumeFailed(infoErr);
                     }
                 }
-                worklete = bakHeaderFileNeg;
+                newNegFileName = bakHeaderFileNeg;
             }
 
             try
             {
-                long fl = Utils.Utils.GetFileSize(worklete);
+                long fl = Utils.Utils.GetFileSize(newNegFileName);
                 // Text records are GetDataLength() * 2 characters each. Example: with a 10-byte
                 // record, a 20000-character file holds 1000 records.
                 if (paramClalim.num_of_neg_records != (fl / (NegResponseData.GetDataLength()*2)))
                 {
                     Utils.Utils.FileWriteToLog(m_LogInfo, "Error ***  number of cards in received  neg file, different then terminal settings(num_of_neg_records)", false);
                     EditResumeFailed(infoErr);
-                    EditResumeFailed("גודל הקובץ '<FN>' לא תקין".Replace("<FN>", worklete));
+                    EditResumeFailed("גודל הקובץ '<FN>' לא תקין".Replace("<FN>", newNegFileName));
                     return TransReturnCode.TransExit;
                 }
                 try
@@ -2004,13 +2004,13 @@ namespace TransEMV
                 }
                 try
                 {
-                    File.Move(worklete, curHeaderFileNeg);
+                    File.Move(newNegFileName, curHeaderFileNeg);
                 }
                 catch (Exception e)
                 {
                     Utils.Utils.FileWriteToLog(m_LogInfo, "Error ***  Rename new Neg File To NEG.txt failed, with Error: " + e.Message, false);
                     EditResumeFailed(infoErr);
-                    EditResumeFailed("שינוי השם לקובץ <FN> נכשלה".Replace("<FN>", worklete));
+                    EditResumeFailed("שינוי השם לקובץ <FN> נכשלה".Replace("<FN>", newNegFileName));
                     return TransReturnCode.TransExit;
                 }
             }
@@ -2160,10 +2160,10 @@ namespace TransEMV
                         }
 
                         TransModel.DownloadInfo dnInfo;
-                        foreach (RecordsDataDownload_1802 sin in dl_1802_resp.records)
+                        foreach (RecordsDataDownload_1802 fileRec in dl_1802_resp.records)
                         {
                             recIndex++;
-                            dnInfo = terminalData.DNDfile.GetDownloadInfoByFile(sin.File_Name, sin.manuf_id, sin.model, ref error);
+                            dnInfo = terminalData.DNDfile.GetDownloadInfoByFile(fileRec.File_Name, fileRec.manuf_id, fileRec.model, ref error);
                             if (!string.IsNullOrEmpty(error))
                             {
                                 Utils.Utils.FileWriteToLog(m_LogInfo, "GetDownloadInfoByFile  failed with error " + error, false);
@@ -2174,9 +2174,9 @@ namespace TransEMV
                             // Send 1803 message
                             MsgID++;
                             DownloadFileReq_1803 dlReq_1803 = new DownloadFileReq_1803(MsgID, terminalData.Start);
-                            dlReq_1803.FileName = sin.File_Name;
-                            dlReq_1803.ManufId = sin.manuf_id;
-                            dlReq_1803.Model = sin.model;
+                            dlReq_1803.FileName = fileRec.File_Name;
+                            dlReq_1803.ManufId = fileRec.manuf_id;
+                            dlReq_1803.Model = fileRec.model;
                             // The version stored for the file lets the host answer "no change" or
                             // "same file" instead of sending it again.
                             if (dnInfo != null)
@@ -2195,7 +2195,7 @@ namespace TransEMV
                             {
                                 if (retMsg1804.bNewData)
                                 {
-                                    string dlRecFileName = terminalData.DNDfile.GetTempReceiveFileName(sin.File_Name);
+                                    string dlRecFileName = terminalData.DNDfile.GetTempReceiveFileName(fileRec.File_Name);
                                     FileInfo fInfo = new FileInfo(dlRecFileName);
                                     if (fInfo == null)
                                     {
@@ -2205,13 +2205,13 @@ namespace TransEMV
                                     // The received length must equal the length announced in the
                                     // 1802 list, and the FVV must match, before the file replaces
                                     // the installed copy.
-                                    if (fInfo.Length != long.Parse(sin.File_len))
+                                    if (fInfo.Length != long.Parse(fileRec.File_len))
                                     {
                                         Utils.Utils.FileWriteToLog(m_LogInfo, "Compare Download File Length failed with Error: File Length are not equal", false);
                                         return TransReturnCode.TransExit;
                                     }
 
-                                    if (!TransDAL.DownloadFiles.CompareFVV(sin.FVV, sin.fvv_type, dlRecFileName, ref error))
+                                    if (!TransDAL.DownloadFiles.CompareFVV(fileRec.FVV, fileRec.fvv_type, dlRecFileName, ref error))
                                     {
                                         Utils.Utils.FileWriteToLog(m_LogInfo, "CompareFVV failed with Error: " + error, false);
                                         return TransReturnCode.TransExit;
@@ -2221,8 +2221,8 @@ namespace TransEMV
                                     {
                                         if (System.IO.File.Exists(dlRecFileName))
                                         {
-                                            System.IO.File.Delete(terminalData.DNDfile.GetReceiveFileName(sin.File_Name));
-                                            System.IO.File.Move(dlRecFileName, terminalData.DNDfile.GetReceiveFileName(sin.File_Name));
+                                            System.IO.File.Delete(terminalData.DNDfile.GetReceiveFileName(fileRec.File_Name));
+                                            System.IO.File.Move(dlRecFileName, terminalData.DNDfile.GetReceiveFileName(fileRec.File_Name));
                                         }
                                     }
                                     catch (Exception e)
@@ -2230,7 +2230,7 @@ namespace TransEMV
                                         Utils.Utils.FileWriteToLog(m_LogInfo, "Rename '" + dlRecFileName + "' file failed - " + e.Message, false);
                                         return TransReturnCode.TransExit;
                                     }
-                                    if (!terminalData.DNDfile.WriteToDownloadFileInfo(sin.File_Name, sin.File_version, long.Parse(sin.File_len), sin.manuf_id, sin.model, sin.FVV, sin.fvv_type, ref error))
+                                    if (!terminalData.DNDfile.WriteToDownloadFileInfo(fileRec.File_Name, fileRec.File_version, long.Parse(fileRec.File_len), fileRec.manuf_id, fileRec.model, fileRec.FVV, fileRec.fvv_type, ref error))
                                     {
                                         Utils.Utils.FileWriteToLog(m_LogInfo, "Write To Download.xml failed with Error: " + error, false);
                                         EditResumeFailed("תקלה בעדכון קובץ '<FN>'".Replace("<FN>", terminalData.DNDfile.filePath));
@@ -2321,17 +2321,17 @@ namespace TransEMV
                     }
                 }
             }
-            string firstFile = CurWorkDirectory + "NEG.bin";
+            string negBinFile = CurWorkDirectory + "NEG.bin";
 
-            string firstFile2 = CurWorkDirectory + "NEG.txt";
+            string negTxtFile = CurWorkDirectory + "NEG.txt";
             // A missing NEG.bin (or NEG.txt in text mode) forces generation 0, so the full list is
             // requested. Generation 0 with a NEG.bin present deletes the file.
-            if (!System.IO.File.Exists(firstFile) || (!System.IO.File.Exists(firstFile2) && NEG_TXT))
+            if (!System.IO.File.Exists(negBinFile) || (!System.IO.File.Exists(negTxtFile) && NEG_TXT))
             {
                 terminalData.Jenr.BlackListGen = 0;
             }
-            else if (terminalData.Jenr.BlackListGen == 0 && System.IO.File.Exists(firstFile))
-                File.Delete(firstFile);
+            else if (terminalData.Jenr.BlackListGen == 0 && System.IO.File.Exists(negBinFile))
+                File.Delete(negBinFile);
             
             string[] arr = PPConst.GetPPConst();
             // PIN-pad files belong to one retailer. On a change they are deleted and their hashes
