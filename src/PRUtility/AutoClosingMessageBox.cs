@@ -11,7 +11,7 @@ namespace PRUtility
     public static class AutoClosingMessageBox
     {
         /// <summary>
-        /// Shows the box; returns the chosen button's DialogResult, or (DialogResult)0 when it closed itself
+        /// Shows the box; returns the chosen button's DialogResult, or DialogResult.None when it closed itself
         /// after timeout ms (timeout &lt;= 0: no auto close).
         /// </summary>
         public static DialogResult Show(IWin32Window owner, string text, string caption, int timeout, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton)
@@ -93,7 +93,7 @@ namespace PRUtility
 
                 DialogResult res = form.ShowDialog();
                 timer.Stop();
-                return timedOut ? (DialogResult)0 : res;
+                return timedOut ? DialogResult.None : res;
             }
         }
 
