@@ -478,12 +478,7 @@ namespace TransEMV
               X509Chain chain,
               SslPolicyErrors sslPolicyErrors)
         {
-            if (sslPolicyErrors == SslPolicyErrors.None)
-            {
-                return true;
-            }
-
-            return false;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
     }
 }
